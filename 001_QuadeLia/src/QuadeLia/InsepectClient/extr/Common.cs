@@ -1,0 +1,11 @@
+namespace QuadeLia.InsepectClient.extr
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class Common
+    {
+
+    }
+
+}

@@ -1,0 +1,1301 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Data.SQLite;
+using System.Linq;
+
+namespace System
+{
+    /// <summary>
+    /// Shared SQLite helper. Without StartTransaction every call opens its own connection and
+    /// disposes it before returning. After StartTransaction, trans and sqlconn are shared by every
+    /// call until EndTransaction or Dispose.
+    /// </summary>
+    public class SqliteSvr : IDisposable
+    {
+        private SQLiteConnection sqlconn;
+        private SQLiteTransaction trans;
+        /// <summary>
+        /// A missing SqliteConn key throws inside the try and comes back as an empty string, so the
+        /// failure shows up later when a connection is opened.
+        /// </summary>
+        private static string GetConnectStr()
+        {
+            try
+            {
+                return ConfigurationManager.AppSettings["SqliteConn"].ToString().Trim();
+            }
+            catch
+            {
+                return "";
+            }
+        }
+        internal string ConnetString
+        {
+            get
+            {
+                // A string from the constructor wins; otherwise app settings are read again on
+                // each access, so a config change takes effect on the next call.
+                if (!string.IsNullOrEmpty(this._connectStr) && this._connectStr.Length > 0)
+                {
+                    return this._connectStr;
+                }
+                return SqliteSvr.GetConnectStr();
+
+            }
+        }
+        /// <summary>
+        /// 是否开启Sql调试模式，开启后异常信息附带sql语句
+        /// </summary>
+        public static bool EnableDebug
+        {
+            get
+            {
+                if (ConfigurationManager.AppSettings["SqlDebug"] == null)
+                {
+                    return false;
+                }
+                // The comparison ignores case, so "True" and "TRUE" turn debug on; any other
+                // value, "1" included, leaves it off.
+                if (ConfigurationManager.AppSettings["SqlDebug"].ToString().ToLower() == "true")
+                {
+                    return true;
+                }
+                return false;
+            }
+        }
+        /// <summary>
+        /// Read from app settings on every access. A missing or non-numeric value falls back to 30,
+        /// so "abc" gives 30 while "0" is passed through as 0.
+        /// </summary>
+        public int SQLiteCommandTimeOut
+        {
+            get
+            {
+                if (ConfigurationManager.AppSettings["SQLiteCommandTimeOut"] == null)
+                {
+                    return 30;
+                }
+                int result;
+                if (int.TryParse(ConfigurationManager.AppSettings["SQLiteCommandTimeOut"].ToString(), out result))
+                {
+                    return result;
+                }
+                return 30;
+            }
+
+        }
+
+
+        /// <summary>
+        /// 数据库连接字符串
+        /// </summary>
+        private string _connectStr = "";
+        /// <summary>
+        /// SqliteSvr无参构造函数，配置文件读取数据库连接字符串
+        /// </summary>
+        public SqliteSvr()
+        {
+        }
+
+        /// <summary>
+        /// SqliteSvr构造函数
+        /// </summary>
+        /// <param name="connectString">连接字符串</param>
+        public SqliteSvr(string connectString)
+        {
+            this._connectStr = connectString;
+        }
+
+        /// <summary>
+        /// 开启事务能力
+        /// </summary>
+        /// <returns></returns>
+        public SQLiteTransaction StartTransaction()
+        {
+            // This opens a connection that stays open until EndTransaction or Dispose. Calling it
+            // twice replaces sqlconn and trans without closing the first pair.
+            this.sqlconn = new SQLiteConnection(this.ConnetString);
+            this.sqlconn.Open();
+            this.trans = this.sqlconn.BeginTransaction();
+            return this.trans;
+        }
+        /// <summary>
+        /// 提交事务
+        /// </summary>
+        public void EndTransaction()
+        {
+            // This reads trans.Connection before the null check on the next line, so it throws if
+            // StartTransaction was never called.
+            if (this.trans.Connection != null)
+            {
+                // Commit happens only while the connection is still open; the connection is then
+                // disposed whether or not a commit ran.
+                if (this.trans != null && this.sqlconn.State == ConnectionState.Open)
+                {
+                    this.trans.Commit();
+                    this.trans.Dispose();
+                }
+                this.sqlconn.Dispose();
+            }
+        }
+        /// <summary>
+        /// 返回数据Reader
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns></returns>
+        public SQLiteDataReader GetDataReader(string sql)
+        {
+            // The reader is returned to the caller, who must dispose it.
+            try
+            {
+                SQLiteConnection connection = null;
+                SQLiteDataReader result;
+                try
+                {
+                    if (this.trans != null && this.trans.Connection != null)
+                    {
+                        connection = this.trans.Connection;
+                    }
+                    else
+                    {
+                        connection = new SQLiteConnection(this.ConnetString);
+                        connection.Open();
+                    }
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    {
+                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                        sQLiteCommand.Connection = connection;
+                        sQLiteCommand.CommandText = sql;
+                        if (this.trans != null)
+                        {
+                            sQLiteCommand.Transaction = this.trans;
+                        }
+                        result = sQLiteCommand.ExecuteReader();
+                    }
+                }
+                finally
+                {
+                    // Outside a transaction the connection is disposed before the reader is
+                    // returned, so the reader comes back bound to a disposed connection.
+                    if (this.trans == null)
+                    {
+                        connection.Dispose();
+                    }
+                }
+                return result;
+            }
+            catch (Exception ex)
+            {
+                // Every failure is rewrapped as a plain Exception carrying only the message. The
+                // original type and stack are lost, and the SQL text is appended only in debug
+                // mode.
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 查询单行单列
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns>数据对象</returns>
+        public object GetSingle(string sql)
+        {
+            try
+            {
+                SQLiteConnection sQLiteConnection = null;
+                object executeScalar;
+                try
+                {
+                    // Inside a transaction, the shared connection is reused so the statement sees
+                    // uncommitted changes from earlier calls.
+                    if (this.trans != null && this.trans.Connection != null)
+                    {
+                        sQLiteConnection = this.trans.Connection;
+                    }
+                    else
+                    {
+                        sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                        sQLiteConnection.Open();
+                    }
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    {
+                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                        sQLiteCommand.Connection = sQLiteConnection;
+                        sQLiteCommand.CommandText = sql;
+                        if (this.trans != null)
+                        {
+                            sQLiteCommand.Transaction = this.trans;
+                        }
+                        executeScalar = sQLiteCommand.ExecuteScalar();
+                    }
+                }
+                finally
+                {
+                    // Only connections opened here are disposed; the shared transaction connection
+                    // must stay open for later calls.
+                    if (this.trans == null)
+                    {
+                        sQLiteConnection.Dispose();
+                    }
+                }
+                return executeScalar;
+            }
+
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+        /// <summary>
+        /// 查询单行单列
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns>数据对象</returns>
+        public object GetSingleWithTrans(string sql)
+        {
+            try
+            {
+                object result;
+                // This uses a private connection and transaction that are committed right away,
+                // independent of any transaction from StartTransaction.
+                using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+                {
+                    sQLiteConnection.Open();
+                    using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                    {
+                        try
+                        {
+                            object single = this.GetSingle(sql, sQLiteTransaction);
+                            sQLiteTransaction.Commit();
+                            result = single;
+                        }
+                        catch
+                        {
+                            // The rollback runs before the outer catch rewraps the error, so a
+                            // failed statement leaves no partial changes.
+                            sQLiteTransaction.Rollback();
+                            throw;
+                        }
+                    }
+                }
+                return result;
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 查询单行单列
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <param name="trans">事务对象</param>
+        /// <returns>数据对象</returns>
+        internal object GetSingle(string sql, SQLiteTransaction trans)
+        {
+            try
+            {
+                object executeScalar;
+                // A null, detached or closed transaction yields null instead of an exception, so
+                // callers cannot tell this case from a query whose scalar is null.
+                if (trans == null || trans.Connection == null || trans.Connection.State != ConnectionState.Open)
+                {
+                    executeScalar = null;
+                }
+                else
+                {
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    {
+                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                        sQLiteCommand.Connection = trans.Connection;
+                        sQLiteCommand.Transaction = trans;
+                        sQLiteCommand.CommandText = sql;
+                        executeScalar = sQLiteCommand.ExecuteScalar();
+                    }
+                }
+                return executeScalar;
+            }
+
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+
+        /// <summary>
+        /// 更新数据库
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        public void NonQuery(string sql)
+        {
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans != null && this.trans.Connection != null)
+                {
+                    sQLiteConnection = this.trans.Connection;
+                }
+                else
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    sQLiteConnection.Open();
+                }
+                using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                {
+                    sQLiteCommand.Connection = sQLiteConnection;
+                    sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    sQLiteCommand.CommandText = sql;
+                    // This is the same as assigning this.trans directly; null means no
+                    // transaction.
+                    sQLiteCommand.Transaction = ((this.trans != null) ? this.trans : null);
+                    sQLiteCommand.ExecuteNonQuery();
+                }
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+            finally
+            {
+                // This runs after the catch has already rethrown, so the connection opened here is
+                // released on failure too.
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+            }
+        }
+        /// <summary>
+        /// 更新数据库
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        public void NonQueryWithTrans(string sql)
+        {
+            using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+            {
+                sQLiteConnection.Open();
+                // The commit and rollback apply only to this private transaction.
+                using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                {
+                    try
+                    {
+                        this.NonQuery(sql, sQLiteTransaction);
+                        sQLiteTransaction.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        sQLiteTransaction.Rollback();
+                        if (SqliteSvr.EnableDebug)
+                        {
+                            // This rethrows as ApplicationException, unlike the other methods,
+                            // which use plain Exception.
+                            throw new ApplicationException(ex.Message + sql);
+                        }
+                        throw new ApplicationException(ex.Message);
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// 更新数据库
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <param name="trans">事务对象</param>
+        internal void NonQuery(string sql, SQLiteTransaction trans)
+        {
+            try
+            {
+                // A null, detached or closed transaction makes this a silent no-op: nothing runs
+                // and nothing is thrown.
+                if (trans != null && trans.Connection != null && trans.Connection.State == ConnectionState.Open)
+                {
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    {
+                        sQLiteCommand.Connection = trans.Connection;
+                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                        sQLiteCommand.Transaction = trans;
+                        sQLiteCommand.CommandText = sql;
+                        sQLiteCommand.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// 返回一行数据
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns></returns>
+        public Dictionary<string, object> SingleRow(string sql)
+        {
+            SQLiteConnection sQLiteConnection = null;
+            Dictionary<string, object> result;
+            try
+            {
+                // This takes sqlconn rather than trans.Connection. Both are set together by
+                // StartTransaction, so they normally refer to the same connection.
+                if (this.trans == null || this.trans.Connection == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                if (sQLiteConnection.State != ConnectionState.Open)
+                {
+                    sQLiteConnection.Open();
+                }
+                // Keys are compared ignoring case, so row["ID"] and row["id"] read the same
+                // column.
+                Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                {
+                    sQLiteCommand.Connection = sQLiteConnection;
+                    sQLiteCommand.CommandText = sql;
+                    sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    if (this.trans != null)
+                    {
+                        sQLiteCommand.Transaction = this.trans;
+                    }
+                    using (SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader())
+                    {
+                        // Returns null, not an empty dictionary, when no row matches. Callers must
+                        // check for null.
+                        if (sQLiteDataReader == null || !sQLiteDataReader.HasRows)
+                        {
+                            dictionary = null;
+
+                        }
+                        else
+                        {
+                            // Only the first row is read; any further rows are ignored.
+                            if (!sQLiteDataReader.Read())
+                            {
+                                dictionary = null;
+                            }
+                            else
+                            {
+                                for (int i = 0; i < sQLiteDataReader.FieldCount; i++)
+                                {
+                                    string name = sQLiteDataReader.GetName(i);
+                                    // When names repeat, as in a join that returns two id columns,
+                                    // the first column wins and later ones are dropped.
+                                    if (!dictionary.ContainsKey(name))
+                                    {
+                                        dictionary.Add(name, this.ClearNull(sQLiteDataReader, i));
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                if (this.trans == null)
+                {
+                    // On success the connection is disposed here; the catch handles the failure
+                    // path, so this is not done in a finally.
+                    sQLiteConnection.Dispose();
+                }
+                result = dictionary;
+            }
+            catch (Exception ex)
+            {
+                // If the constructor itself threw, sQLiteConnection is still null here and this
+                // call raises a NullReferenceException that hides the original error.
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 返回一行数据
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns></returns>
+        public Dictionary<string, object> SingleRowWithTrans(string sql)
+        {
+            Dictionary<string, object> result;
+            using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+            {
+                sQLiteConnection.Open();
+                using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                {
+                    try
+                    {
+                        // Commit runs even though this only reads, so the private transaction is
+                        // closed cleanly before the connection is disposed.
+                        Dictionary<string, object> dictionary = this.SingleRow(sql, sQLiteTransaction);
+                        sQLiteTransaction.Commit();
+                        result = dictionary;
+                    }
+                    catch (Exception ex)
+                    {
+                        sQLiteTransaction.Rollback();
+                        if (SqliteSvr.EnableDebug)
+                        {
+                            throw new Exception(ex.Message + sql);
+                        }
+                        throw new Exception(ex.Message);
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 返回一行数据
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <param name="trans">事务对象</param>
+        /// <returns></returns>
+        internal Dictionary<string, object> SingleRow(string sql, SQLiteTransaction trans)
+        {
+            Dictionary<string, object> result;
+            try
+            {
+                // A null, detached or closed transaction yields null, the same result as "no
+                // rows".
+                if (trans == null || trans.Connection == null || trans.Connection.State != ConnectionState.Open)
+                {
+                    result = null;
+                }
+                else
+                {
+                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    {
+                        sQLiteCommand.Connection = trans.Connection;
+                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                        sQLiteCommand.Transaction = trans;
+                        sQLiteCommand.CommandText = sql;
+                        using (SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader())
+                        {
+                            if (sQLiteDataReader == null || !sQLiteDataReader.HasRows)
+                            {
+                                result = null;
+
+                            }
+                            else
+                            {
+                                Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                                if (!sQLiteDataReader.Read())
+                                {
+                                    result = null;
+                                }
+                                else
+                                {
+                                    for (int i = 0; i < sQLiteDataReader.FieldCount; i++)
+                                    {
+                                        string name = sQLiteDataReader.GetName(i);
+                                        if (!dictionary.ContainsKey(name))
+                                        {
+                                            dictionary.Add(name, this.ClearNull(sQLiteDataReader, i));
+                                        }
+                                    }
+                                    result = dictionary;
+                                }
+
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+            return result;
+        }
+        /// <summary>
+        /// 清除空值
+        /// </summary>
+        /// <param name="sdr">数据阅读器</param>
+        /// <param name="colIndex">序列索引</param>
+        /// <returns>清除空值后的值</returns>
+        private object ClearNull(SQLiteDataReader sdr, int colIndex)
+        {
+            object value = sdr.GetValue(colIndex);
+            if (value != DBNull.Value)
+            {
+                return value;
+            }
+            string dataTypeName = sdr.GetDataTypeName(colIndex);
+            // ToLower makes the match ignore case. Declared types with a size, such as
+            // "varchar(50)", may not match any label here and then fall through to null.
+            switch (dataTypeName.ToLower())
+            {
+                case "varchar":
+                case "nvarchar":
+                case "text":
+                case "ntext":
+                case "char":
+                case "nchar":
+                    return string.Empty;
+                case "int":
+                case "bigint":
+                case "numeric":
+                case "decimal":
+                case "float":
+                case "real":
+                case "smallint":
+                case "smallmoney":
+                case "tinyint":
+                case "money":
+                    return 0;
+                case "bit":
+                    return false;
+            }
+            // Any other declared type maps NULL to null rather than DBNull.
+            return null;
+        }
+        /// <summary>
+        /// 返回多行数据
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <returns></returns>
+        public List<Dictionary<string, object>> GetMultiRow(string sql)
+        {
+            List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
+            DataTable dataTable = this.Table(sql);
+            if (dataTable != null)
+            {
+                // Unlike SingleRow, these values keep DBNull; no ClearNull step is applied.
+                result = SqliteSvr.TableToDicList(dataTable);
+            }
+            return result;
+        }
+        /// <summary>
+        /// 返回多行数据,以字段为键
+        /// </summary>
+        /// <param name="sql">sql语句</param>
+        /// <param name="primaryKey">主键字段(为键)</param>
+        /// <returns></returns>
+        public Dictionary<string, Dictionary<string, object>> GetMultiRowWithPK(string sql, string primaryKey)
+        {
+            // Keys are the string form of the key column, compared ignoring case.
+            Dictionary<string, Dictionary<string, object>> dictionary = new Dictionary<string, Dictionary<string, object>>(StringComparer.OrdinalIgnoreCase);
+            List<Dictionary<string, object>> multiRow = this.GetMultiRow(sql);
+            if (multiRow == null || multiRow.Count == 0)
+            {
+                return dictionary;
+            }
+            using (List<Dictionary<string, object>>.Enumerator enumerator = multiRow.GetEnumerator())
+            {
+                while (enumerator.MoveNext())
+                {
+                    Dictionary<string, object> current = enumerator.Current;
+                    // Rows missing the key column are skipped. A duplicate key value makes Add
+                    // throw ArgumentException.
+                    if (current.ContainsKey(primaryKey))
+                    {
+                        dictionary.Add(current[primaryKey].ToString(), current);
+                    }
+
+                }
+            }
+            return dictionary;
+        }
+        
+        /// <summary>
+        /// 返回一行数据到字典
+        /// </summary>
+        /// <param name="dataRow">数据行</param>
+        /// <returns></returns>
+        public static Dictionary<string, object> RowToDic(DataRow dataRow)
+        {
+            Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            if (dataRow == null || dataRow.Table == null)
+            {
+                return dictionary;
+            }
+            foreach (DataColumn dataColumn in dataRow.Table.Columns)
+            {
+                // Add throws on two columns whose names differ only by case, because the
+                // dictionary ignores case.
+                dictionary.Add(dataColumn.ColumnName, dataRow[dataColumn.ColumnName]);
+            }
+            return dictionary;
+        }
+        /// <summary>
+        /// 返回数据表到列表
+        /// </summary>
+        /// <param name="srcTable">数据表</param>
+        /// <returns></returns>
+        public static List<Dictionary<string, object>> TableToDicList(DataTable srcTable)
+        {
+            List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
+            if (srcTable == null)
+            {
+                return list;
+            }
+            foreach (DataRow dataRow in srcTable.Rows)
+            {
+                list.Add(SqliteSvr.RowToDic(dataRow));
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 返回数据表到列表
+        /// </summary>
+        /// <param name="srcRows">数据表</param>
+        /// <returns></returns>
+        public static List<Dictionary<string, object>> TableToDicList(DataRow[] srcRows)
+        {
+            List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
+            // Only the first row's Table is checked. A later detached row gives an empty
+            // dictionary from RowToDic.
+            if (srcRows == null || srcRows.LongLength == 0L || srcRows[0].Table == null)
+            {
+                return list;
+            }
+            foreach (DataRow dataRow in srcRows)
+            {
+                list.Add(SqliteSvr.RowToDic(dataRow));
+            }
+            return list;
+        }
+        /// <summary>
+        /// sql查询语句将结果集存入数据表对象
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <returns></returns>
+        public DataTable Table(string sql)
+        {
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                // Here only trans is tested, not trans.Connection. After EndTransaction, trans is
+                // still set, so the disposed sqlconn would be used.
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                DataTable dataTable = new DataTable();
+                // The adapter opens and closes a closed connection by itself during Fill. An
+                // already open transaction connection is left open.
+                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                {
+                    if (this.trans != null)
+                    {
+                        // On a new adapter only SelectCommand is set. The other three checks
+                        // normally find null and do nothing.
+                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                    }
+                    sQLiteDataAdapter.Fill(dataTable);
+                }
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                return dataTable;
+            }
+            catch (Exception ex)
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// sql查询语句将结果集存入数据表对象
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <param name="startIndex">起始记录索引</param>
+        /// <param name="resaultCount">记录条数</param>
+        /// <param name="totalCount">填充的行数</param>
+        /// <returns></returns>
+        public DataTable Table(string sql, int startIndex, int resaultCount, out int totalCount)
+        {
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                DataTable dataTable = new DataTable();
+                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                {
+                    if (this.trans != null)
+                    {
+                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                    }
+                    // Fill skips startIndex rows and then keeps up to resaultCount rows. The out
+                    // value is the number of rows added, not the total in the query. For example,
+                    // 100 matching rows with (20, 10) gives 10 rows and totalCount = 10.
+                    totalCount = sQLiteDataAdapter.Fill(startIndex, resaultCount, dataTable);
+                }
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                return dataTable;
+            }
+            catch (Exception ex)
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// sql查询语句将结果集存入数据表对象
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <param name="startIndex">起始记录索引</param>
+        /// <param name="resaultCount">记录条数</param>
+        /// <returns></returns>
+        public DataTable Table(string sql, int startIndex, int resaultCount)
+        {
+            int num;
+            // The row count is discarded; only the page of rows is returned.
+            return this.Table(sql, startIndex, resaultCount, out num);
+        }
+
+        /// <summary>
+        /// sql查询语句将结果集存入数据表对象
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <param name="trans">事务对象</param>
+        /// <returns></returns>
+        internal DataTable Table(string sql, SQLiteTransaction trans)
+        {
+            DataTable result;
+            try
+            {
+                // An unusable transaction yields a null table, not an empty one.
+                if (trans == null || trans.Connection == null || trans.Connection.State != ConnectionState.Open)
+                {
+                    result = null;
+
+                }
+                else
+                {
+                    DataTable dataTable = new DataTable();
+                    using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, trans.Connection))
+                    {
+                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = trans;
+                        sQLiteDataAdapter.Fill(dataTable);
+                    }
+                    result = dataTable;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+            return result;
+        }
+        /// <summary>
+        /// sql查询语句将结果集存入数据集
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <returns></returns>
+        public DataSet DataSet(string sql)
+        {
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                DataSet dataSet = new DataSet();
+                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                {
+                    if (this.trans != null)
+                    {
+                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                    }
+                    // Each result set of a multi-statement query becomes its own table.
+                    sQLiteDataAdapter.Fill(dataSet);
+                }
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                return dataSet;
+            }
+            catch (Exception ex)
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// sql查询语句将结果集存入数据集
+        /// </summary>
+        /// <param name="sql">sql查询语句</param>
+        /// <param name="trans">事务对象</param>
+        /// <returns></returns>
+        internal DataSet DataSet(string sql, SQLiteTransaction trans)
+        {
+            DataSet result;
+            try
+            {
+                if (trans == null || trans.Connection == null || trans.Connection.State != ConnectionState.Open)
+                {
+                    result = null;
+
+                }
+                else
+                {
+                    DataSet dataSet = new DataSet();
+                    using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, trans.Connection))
+                    {
+                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = trans;
+                        sQLiteDataAdapter.Fill(dataSet);
+                    }
+                    result = dataSet;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (SqliteSvr.EnableDebug)
+                {
+                    throw new Exception(ex.Message + sql);
+                }
+                throw new Exception(ex.Message);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 数据库批量更新(update语句)
+        /// </summary>
+        /// <param name="tableName">表名</param>
+        /// <param name="rows">数据列</param>
+        public void BulkUpdate(string tableName, DataRow[] rows)
+        {
+            // A null or empty array returns at once without touching the database.
+            if (rows == null || rows.Length == 0)
+            {
+                return;
+            }
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                DataTable dataTable = new DataTable();
+                // "limit 0" fetches the schema only, with no rows. The command builder uses that
+                // schema to generate its statements. tableName is concatenated into the SQL as is.
+                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", sQLiteConnection))
+                {
+                    // Outside a transaction this assigns null, which is harmless.
+                    if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                    // AddWithKey loads the primary key. Without it the builder cannot produce
+                    // UPDATE and DELETE, and GetUpdateCommand throws for a table that has no key.
+                    sQLiteDataAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
+                    SQLiteCommandBuilder sQLiteCommandBuilder = new SQLiteCommandBuilder(sQLiteDataAdapter);
+                    sQLiteDataAdapter.UpdateCommand = sQLiteCommandBuilder.GetUpdateCommand();
+                    sQLiteDataAdapter.UpdateCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    sQLiteDataAdapter.DeleteCommand = sQLiteCommandBuilder.GetDeleteCommand();
+                    sQLiteDataAdapter.DeleteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    sQLiteDataAdapter.InsertCommand = sQLiteCommandBuilder.GetInsertCommand();
+                    sQLiteDataAdapter.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+
+                    if (this.trans != null)
+                    {
+                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
+                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                    }
+                    // Each row runs INSERT, UPDATE or DELETE according to its RowState; Unchanged
+                    // rows are skipped. A concurrency failure throws DBConcurrencyException.
+                    sQLiteDataAdapter.Update(rows);
+                }
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+            }
+            catch
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                // The original exception is rethrown unchanged, unlike the query methods, which
+                // rewrap it.
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// 单行数据插入(返回ID)
+        /// </summary>
+        /// <param name="tableName">表名</param>
+        /// <param name="rows">数据行</param>
+        public void InsertWithResult(string tableName, DataRow rows)
+        {
+            if (rows == null)
+            {
+                return;
+            }
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                if (sQLiteConnection.State != ConnectionState.Open)
+                {
+                    sQLiteConnection.Open();
+                }
+
+                DataTable dt = rows.Table;
+                List<string> filed = new List<string>();
+                List<object> value = new List<object>();
+                foreach (DataColumn c in dt.Columns)
+                {
+                    // Auto-increment columns are left out so the database assigns them.
+                    if (!c.AutoIncrement)
+                    {
+                        filed.Add(c.ColumnName);
+                        if (c.DataType.FullName == "System.DateTime")
+                        {
+                            // Dates are stored as "yyyy-MM-dd HH:mm" text, so seconds are dropped.
+                            // An empty date becomes the current local time, for example 2024-05-01
+                            // 13:07:59 is stored as "2024-05-01 13:07".
+                            value.Add(rows[c.ColumnName] == null || rows[c.ColumnName] == DBNull.Value ? DateTime.Now.ToString("yyyy-MM-dd HH:mm") : DateTime.Parse(rows[c.ColumnName].ToString()).ToString("yyyy-MM-dd HH:mm"));
+                        }
+                        else if (c.DataType.IsValueType)
+                        {
+                            // A null value-type column is written as 0, so it can never be stored
+                            // as NULL.
+                            value.Add(rows[c.ColumnName] == null || rows[c.ColumnName] == DBNull.Value ? 0 : rows[c.ColumnName]);
+                        }
+                        else
+                        {
+                            value.Add(rows[c.ColumnName]);
+                        }
+                    }
+                }
+                // Column names are bracketed but tableName is not. Parameters are numbered @p0..
+                // in the same order as filed and value.
+                string sql = "INSERT INTO " + tableName + "([" + string.Join("],[", filed) + "]) VALUES(" + string.Join(",", filed.Select((f, i) => "@p" + i)) + ")";
+                // Both statements run on the same connection, so last_insert_rowid() returns the
+                // id of this insert.
+                SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", sQLiteConnection);
+                for (int i = 0; i < value.Count; i++)
+                {
+                    // Every value is sent as a string, and null becomes "". Column affinity in
+                    // SQLite converts the text where it can.
+                    command.Parameters.AddWithValue("@p" + i, value[i] == null ? "" : value[i].ToString());
+                }
+                command.Transaction = this.trans;
+                // The table behind rows must have an "id" column, otherwise this throws
+                // ArgumentException. The SQLiteCommand is never disposed.
+                rows["id"] = command.ExecuteScalar();
+
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+            }
+            catch
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                throw;
+            }
+        }
+
+
+        /// <summary>
+        /// 数据库批量更新(insert语句)
+        /// </summary>
+        /// <param name="tableName">更新表名</param>
+        /// <param name="rows">数据行</param>
+        /// <param name="action">自定义更新语句执行,返回受影响行</param>
+        public int InsertWithResult(string tableName, DataRow[] rows, Func<string, string> action)
+        {
+            int result = 0;
+            if (rows == null || rows.Length == 0)
+            {
+                return result;
+            }
+            SQLiteConnection sQLiteConnection = null;
+            try
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                }
+                else
+                {
+                    sQLiteConnection = this.sqlconn;
+                }
+                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", sQLiteConnection))
+                {
+                    if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                    sQLiteDataAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
+                    SQLiteCommandBuilder sQLiteCommandBuilder = new SQLiteCommandBuilder(sQLiteDataAdapter);
+                    sQLiteDataAdapter.InsertCommand = sQLiteCommandBuilder.GetInsertCommand();
+                    // FirstReturnedRecord copies the first row returned by the changed insert text
+                    // back into the DataRow, for example an id selected after the INSERT.
+                    sQLiteDataAdapter.InsertCommand.UpdatedRowSource = UpdateRowSource.FirstReturnedRecord;
+                    sQLiteDataAdapter.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    // action receives the generated INSERT text and must return SQL that still
+                    // uses the builder's parameter names.
+                    sQLiteDataAdapter.InsertCommand.CommandText = action(sQLiteDataAdapter.InsertCommand.CommandText);
+                    if (this.trans != null && sQLiteDataAdapter.InsertCommand != null)
+                    {
+                        sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                    }
+                    // The result is the number of rows affected, as the adapter reports it.
+                    result = sQLiteDataAdapter.Update(rows);
+                }
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+            }
+            catch
+            {
+                if (this.trans == null)
+                {
+                    sQLiteConnection.Dispose();
+                }
+                throw;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 数据库连接释放
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                if (this.sqlconn != null)
+                {
+                    // Dispose commits rather than rolls back, so leaving a using block ends an
+                    // open transaction with a commit.
+                    if (this.trans != null && this.sqlconn.State == ConnectionState.Open)
+                    {
+                        this.trans.Commit();
+                        this.trans.Dispose();
+                    }
+                    this.sqlconn.Dispose();
+                }
+            }
+            catch
+            {
+            }
+        }
+
+    }
+}
