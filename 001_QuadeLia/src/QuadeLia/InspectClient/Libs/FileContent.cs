@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using PdfiumViewer;
+using QUALARA;
 using RestSharp;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 using QuadeLia.InspectClient.Libs;
 using QuadeLia.InsepectClient.Control;
 using Newtonsoft.Json;
+using QUALARA;
 using RestSharp;
 using System;
 using System.Collections.Generic;
