@@ -32,11 +32,7 @@ namespace QUALARA
     public class ResultsItem
     {
         public List<ResultItem> result { get; set; }
-        /// <summary>
-        /// log_id here is an int while the top-level result uses long; a value past Int32 range
-        /// fails to deserialize.
-        /// </summary>
-        public int log_id { get; set; }
+        public long log_id { get; set; }
         public string include_politician { get; set; }
         public int result_num { get; set; }
         public string result_confidence { get; set; }

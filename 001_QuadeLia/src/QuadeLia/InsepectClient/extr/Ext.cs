@@ -203,7 +203,7 @@ namespace QuadeLia.InsepectClient.extr
                 TextRegion tx = GetLeftRegion(trs.ToArray());
                 // Repeatedly takes the left-most region and emits it, or its neighbour, depending
                 // on whether the two are more than 2.5 line heights apart vertically.
-                while (trs.Count > 1)
+                while (trs.Count > (trs.Contains(tx) ? 1 : 0))
                 {
                     trs.Remove(tx);
                     TextRegion tx2 = GetLeftRegion(trs.ToArray());

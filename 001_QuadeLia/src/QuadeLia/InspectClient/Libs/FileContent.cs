@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using PdfiumViewer;
 using QUALARA;
+using QuadeLia.InsepectClient.extr;
 using RestSharp;
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -66,6 +68,84 @@ namespace QuadeLia.InspectClient.Libs
 
         public void Analysis(bool callApi = false)
         {
+            try
+            {
+                doc = PdfDocument.Load(FileName);
+                TotalPageNum = doc.PageCount;
+                Directory.CreateDirectory(ImageOutputPath);
+                string fileName = Path.GetFileName(FileName);
+                for (int i = 0; i < TotalPageNum; i++)
+                {
+                    PageContent pc = new PageContent() { CurrentPageNum = i + 1 };
+                    pc.TextContent = Ext.SortByPageContent(doc, doc.GetPdfText(i), i);
+                    using (Bitmap page = (Bitmap)doc.Render(i, 96, 96, false))
+                    using (Bitmap image = ScaleProportional(page, Math.Min(page.Width, 4096), Math.Min(page.Height, 4096)))
+                    {
+                        pc.SketchMap = ImageOutputPath + $"\\{pc.CurrentPageNum}.jpg";
+                        // Saved through a stream: the path may use backslashes, which only the file API maps.
+                        using (FileStream fs = File.Create(pc.SketchMap))
+                        {
+                            image.Save(fs, ImageFormat.Jpeg);
+                        }
+                    }
+                    if (callApi)
+                    {
+                        if (SysVar.textDetection)
+                        {
+                            ToTextCloud(pc, fileName, pc.CurrentPageNum, Convert.ToBase64String(Encoding.UTF8.GetBytes(pc.TextContent)), ImageOutputPath);
+                        }
+                        if (SysVar.imageDetection)
+                        {
+                            ToImageCloud(pc, fileName, pc.CurrentPageNum, Convert.ToBase64String(File.ReadAllBytes(pc.SketchMap)), ImageOutputPath);
+                        }
+                        SaveRecords(pc);
+                    }
+                    PageInfo.Add(pc);
+                    Process = (i + 1) * 100 / TotalPageNum;
+                    OnFileProcess?.Invoke(this, Process);
+                }
+                OnFileComplete?.Invoke(this);
+            }
+            catch (Exception ex)
+            {
+                OnFileError?.Invoke(this, ex);
+            }
+            finally
+            {
+                doc?.Dispose();
+                doc = null;
+            }
+        }
+
+        /// <summary>
+        /// Stores each finding of the page in t_checker_record and keeps its new id.
+        /// </summary>
+        void SaveRecords(PageContent pc)
+        {
+            SqliteSvr svr = new SqliteSvr();
+            if (record == null)
+            {
+                record = svr.Table("select * from t_checker_record where 1 = 0");
+                record.Columns["id"].AutoIncrement = true;
+            }
+            foreach (CheckerResult item in pc.CheckerRecord)
+            {
+                DataRow row = record.NewRow();
+                row["fileName"] = FileName;
+                row["pagenumber"] = item.pagenumber;
+                row["isPass"] = item.isPass ? 1 : 0;
+                row["contentType"] = item.contentType;
+                row["modelType"] = item.modelType;
+                row["because"] = item.because;
+                row["checkerSrc"] = item.checkerSrc;
+                row["callTime"] = item.callTime;
+                row["tagImgAddr"] = item.tagImgAddr;
+                row["logId"] = item.id;
+                row["json"] = item.json;
+                row["errCount"] = item.errCount;
+                svr.InsertWithResult("t_checker_record", row);
+                pc.RecIdList.Add(ConvertX.ToInt(row["id"]));
+            }
         }
         #region Indentify every image
 
@@ -280,19 +360,16 @@ namespace QuadeLia.InspectClient.Libs
                         item.because = result.error_msg;
                         item.json = response.Content;
                         pc.CheckerRecord.Add(item);
+                        return;
                     }
                     pc.CheckResult = "OK";
 
                     if (result.conclusionType != 1)//是否审查都未通过
                     {
-                        pc.CheckResult = result.error_msg;
+                        pc.CheckResult = "";
                         pc.Error = true;
-                        var item = new CheckerResult { pagenumber = pagenumber, callTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), checkerSrc = "cloud", contentType = "text", isPass = true };
-                        item.because = "";
-                        item.json = response.Content;
-                        pc.CheckerRecord.Add(item);
                     }
-                    else if (result.data != null)
+                    if (result.data != null)
                     {
 
                         foreach (DataItem item in result.data)
