@@ -104,7 +104,7 @@ public class SqliteSvr : IDisposable
         {
             // Inside a transaction the reader runs on the transaction's connection, which stays
             // open after the call. Outside a transaction the connection is created here and
-            // disposed in the finally block.
+            // closed when the caller disposes the reader.
             if (trans != null && trans.Connection != null)
             {
                 conn = trans.Connection;
@@ -124,23 +124,19 @@ public class SqliteSvr : IDisposable
                     cmd.Transaction = trans;
                 }
 
-                SQLiteDataReader sdr = cmd.ExecuteReader();
+                SQLiteDataReader sdr = cmd.ExecuteReader(trans == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                 return sdr;
             }
         }
         catch (Exception ex)
         {
-            // Each method rethrows a new Exception that keeps only the message, so callers cannot
-            // catch the specific SQLite exception type.
-            throw new Exception(ex.Message);
-        }
-        finally
-        {
-            if (trans == null)
+            if (trans == null && conn != null)
             {
                 conn.Dispose();
             }
-
+            // Each method rethrows a new Exception that keeps only the message, so callers cannot
+            // catch the specific SQLite exception type.
+            throw new Exception(ex.Message);
         }
     }
 
@@ -701,10 +697,25 @@ public class SqliteSvr : IDisposable
             {
                 if (trans != null)
                 {
-                    da.SelectCommand.Transaction = trans;
-                    da.UpdateCommand.Transaction = trans;
-                    da.DeleteCommand.Transaction = trans;
-                    da.InsertCommand.Transaction = trans;
+                    if (da.SelectCommand != null)
+                    {
+                        da.SelectCommand.Transaction = trans;
+                    }
+
+                    if (da.UpdateCommand != null)
+                    {
+                        da.UpdateCommand.Transaction = trans;
+                    }
+
+                    if (da.DeleteCommand != null)
+                    {
+                        da.DeleteCommand.Transaction = trans;
+                    }
+
+                    if (da.InsertCommand != null)
+                    {
+                        da.InsertCommand.Transaction = trans;
+                    }
                 }
                 // Fill with a start index skips startIndex rows and keeps at most resaultCount
                 // rows. The value it returns is the number of rows added to the table, not the

@@ -172,17 +172,18 @@ namespace System
                         {
                             sQLiteCommand.Transaction = this.trans;
                         }
-                        result = sQLiteCommand.ExecuteReader();
+                        // Outside a transaction the connection opened here closes when the caller
+                        // disposes the reader.
+                        result = sQLiteCommand.ExecuteReader(this.trans == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                     }
                 }
-                finally
+                catch
                 {
-                    // Outside a transaction the connection is disposed before the reader is
-                    // returned, so the reader comes back bound to a disposed connection.
-                    if (this.trans == null)
+                    if (this.trans == null && connection != null)
                     {
                         connection.Dispose();
                     }
+                    throw;
                 }
                 return result;
             }

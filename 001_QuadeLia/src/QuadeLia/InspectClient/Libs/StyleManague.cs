@@ -5,7 +5,7 @@ namespace QuadeLia.InspectClient.Libs
 {
     public class StyleManague
     {
-        string _resPath = System.AppDomain.CurrentDomain?.ToString() + "\\style\\default";
+        string _resPath = System.AppDomain.CurrentDomain.BaseDirectory + "style\\default";
         System.Drawing.Color _backColor = System.Drawing.Color.White;
         public StyleManague() { BackColor = System.Drawing.Color.FromArgb(22, 155, 213);
         }
