@@ -392,7 +392,7 @@ namespace QuadeLia.InspectClient.Libs
                 msg.Subject = subject;
                 msg.Body = body;
                 msg.IsBodyHtml = true;
-                SmtpClient smtp = new SmtpClient("smtpdm.aliyun.com", 80);
+                SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["smtpHost"] ?? "smtpdm.aliyun.com", 80);
 
                 smtp.EnableSsl = true;
                 NetworkCredential nc = new NetworkCredential("automail@notify.example", "<SMTP_PASSWORD>");
