@@ -45,16 +45,17 @@
             Dictionary<string, ISheet> dictionary=new Dictionary<string, ISheet>();
             using (FileStream fs = fileStream)
             {
+                // The HSSF reader closes the stream it is given, even when it fails, so each
+                // reader gets its own copy of the file.
+                MemoryStream ms = new MemoryStream();
+                fs.CopyTo(ms);
                 try
                 {
-                    workbook = new HSSFWorkbook(fs);
+                    workbook = new HSSFWorkbook(new MemoryStream(ms.ToArray()));
                 }
                 catch (Exception)
                 {
-                    // The failed HSSF attempt has already consumed part of the stream, so the
-                    // position must go back to 0 before XSSF reads it.
-                    fs.Position = 0;
-                    workbook = new XSSFWorkbook(fs);
+                    workbook = new XSSFWorkbook(new MemoryStream(ms.ToArray()));
                 }
             }
 
