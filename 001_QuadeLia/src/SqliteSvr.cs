@@ -697,25 +697,10 @@ public class SqliteSvr : IDisposable
             {
                 if (trans != null)
                 {
-                    if (da.SelectCommand != null)
-                    {
-                        da.SelectCommand.Transaction = trans;
-                    }
-
-                    if (da.UpdateCommand != null)
-                    {
-                        da.UpdateCommand.Transaction = trans;
-                    }
-
-                    if (da.DeleteCommand != null)
-                    {
-                        da.DeleteCommand.Transaction = trans;
-                    }
-
-                    if (da.InsertCommand != null)
-                    {
-                        da.InsertCommand.Transaction = trans;
-                    }
+                    da.SelectCommand.Transaction = trans;
+                    if (da.UpdateCommand != null) da.UpdateCommand.Transaction = trans;
+                    if (da.DeleteCommand != null) da.DeleteCommand.Transaction = trans;
+                    if (da.InsertCommand != null) da.InsertCommand.Transaction = trans;
                 }
                 // Fill with a start index skips startIndex rows and keeps at most resaultCount
                 // rows. The value it returns is the number of rows added to the table, not the
