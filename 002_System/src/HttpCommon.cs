@@ -98,8 +98,8 @@ namespace System
             try
             {
                 var responseStream = httpWebResponse.GetResponseStream();
-                var sr = new StreamReader(responseStream);
-                body_ret = sr.ReadToEnd();
+                using (var sr = new StreamReader(responseStream))
+                    body_ret = sr.ReadToEnd();
                 return body_ret;
             }
             catch (Exception ex)
@@ -147,12 +147,14 @@ namespace System
                 var responseStream = httpWebResponse.GetResponseStream();
                 string jsonResult;
                 string results = "";
-                var streamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8);
                 // The reply is rebuilt line by line, so every line, including the last, ends with
                 // \r\n and original line endings are normalized.
-                while ((jsonResult = streamReader.ReadLine()) != null)
+                using (var streamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8))
                 {
-                    results += jsonResult + "\r\n";
+                    while ((jsonResult = streamReader.ReadLine()) != null)
+                    {
+                        results += jsonResult + "\r\n";
+                    }
                 }
                 return results;
             }

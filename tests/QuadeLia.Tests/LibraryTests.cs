@@ -37,6 +37,7 @@ namespace QuadeLia.Tests
         {
             using (var server = new Responder((path, form) => path == "/fail" ? (500, "boom") : (200, "ok\nfine")))
             {
+                // The responder answers HTTP/1.0 and closes; a response left open makes the third POST time out.
                 Assert.Equal("ok\nfine", HttpCommon.POST(server.Url, new Dictionary<string, object> { { "a", null }, { "b", "x y" } }, "application/x-www-form-urlencoded"));
                 Assert.Equal("a=&b=x+y", server.Requests[0].Body);
                 HttpCommon.POST(server.Url, new Dictionary<string, object> { { "a", 1 } });

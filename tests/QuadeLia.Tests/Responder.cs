@@ -11,8 +11,8 @@ using System.Web;
 namespace QuadeLia.Tests
 {
     /// <summary>
-    /// An HTTP responder on 127.0.0.1 for one test: records each request and answers it with the
-    /// status and body the test gives for its path.
+    /// An HTTP/1.0 responder on 127.0.0.1 for one test: records each request and answers it with the
+    /// status and body the test gives for its path, closing the connection after each reply.
     /// </summary>
     sealed class Responder : IDisposable
     {
@@ -40,7 +40,10 @@ namespace QuadeLia.Tests
                     lock (Requests) Requests.Add((context.Request.Url.AbsolutePath, body, form, context.Request.Headers));
                     var (status, text) = reply(context.Request.Url.AbsolutePath, form);
                     context.Response.StatusCode = status;
+                    context.Response.ProtocolVersion = HttpVersion.Version10;
+                    context.Response.KeepAlive = false;
                     byte[] bytes = Encoding.UTF8.GetBytes(text ?? "");
+                    context.Response.ContentLength64 = bytes.Length;
                     context.Response.ContentType = "application/json";
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
