@@ -8,6 +8,7 @@ using Xunit;
 
 namespace QuadeLia.Tests
 {
+    [Collection("CustomCode config")]
     public class LibraryTests
     {
         public class Item
