@@ -81,8 +81,8 @@ namespace SqlServer
                         {
                             case 0x10: Login(data, w); break;
                             case 0x01:
-                                int headers = BitConverter.ToInt32(data, 0);
-                                Batch(Encoding.Unicode.GetString(data, headers, data.Length - headers), w);
+                                var text = new TdsReader(data).SkipHeaders();
+                                Batch(text.Chars((data.Length - text.Position) / 2), w);
                                 break;
                             case 0x03: done = TdsWriter.DoneProc; Rpc(new TdsReader(data).SkipHeaders(), w); break;
                             case 0x0E: TransactionRequest(new TdsReader(data).SkipHeaders(), w); break;
@@ -347,6 +347,7 @@ namespace SqlServer
                 rows.Add(row);
             }
             var tables = new List<string>();
+            var keys = new Dictionary<string, List<string>>();
             var columns = new List<Column>();
             for (int i = 0; i < reader.FieldCount; i++)
             {
@@ -361,11 +362,14 @@ namespace SqlServer
                 string table = reader.GetTableName(i);
                 if (!string.IsNullOrEmpty(table))
                 {
-                    if (!tables.Contains(table)) tables.Add(table);
+                    if (!tables.Contains(table))
+                    {
+                        tables.Add(table);
+                        keys[table] = Keys(table);
+                    }
                     c.Table = tables.IndexOf(table) + 1;
-                    var keys = Keys(table);
-                    c.Key = keys.Contains(reader.GetOriginalName(i));
-                    c.Identity = c.Key && keys.Count == 1 && reader.GetDataTypeName(i).Equals("integer", StringComparison.OrdinalIgnoreCase);
+                    c.Key = keys[table].Contains(reader.GetOriginalName(i));
+                    c.Identity = c.Key && keys[table].Count == 1 && reader.GetDataTypeName(i).Equals("integer", StringComparison.OrdinalIgnoreCase);
                 }
                 columns.Add(c);
             }
