@@ -78,7 +78,8 @@ namespace System
                     {
                         string relCode = dataSource[codeInfo[0]].ToString();
                         int codeLength = Convert.ToInt32(codeInfo[1]);
-                        code = code.Replace("${" + sub + "}", relCode.Substring(relCode.Length - codeLength, codeLength));
+                        // A value shorter than the length asked for is taken whole.
+                        code = code.Replace("${" + sub + "}", relCode.Substring(Math.Max(0, relCode.Length - codeLength)));
                     }
                     else
                     {
@@ -104,6 +105,11 @@ namespace System
         /// </summary>
         public void SetCustomCode(int rowId, string tagTableName, string SQL_DataSource)
         {
+            // Without a saved coding rule this asks for one to be configured first.
+            if (!config.ContainsKey("tagfield"))
+            {
+                GetConfigInfo();
+            }
             //值源表中没有指定的字段
             object obj = _sqlsvr.GetSingle(@"SELECT 1 FROM SYS.all_columns A INNER JOIN SYS.tables B ON A.object_id=B.object_id
 WHERE B.name='" + (tagTableName ?? "").Replace("'", "''") + "' AND A.name='" + (config["tagfield"] ?? "").Replace("'", "''") + "'");
@@ -156,6 +162,10 @@ WHERE B.name='" + (tagTableName ?? "").Replace("'", "''") + "' AND A.name='" + (
                 runSQL = String.Format(rule["genCode"].ToString(), tagRowId, rule["tagfield"].ToString());
             }
             var ds = _sqlsvr.SingleRow(runSQL);
+            if (ds == null)
+            {
+                throw new ApplicationException("指定的编码生成规则未查询到目标数据行！");
+            }
             if (ds.Count == 1)//返回预案包含的值
             {
                 return ds.Values.First();
@@ -188,7 +198,8 @@ WHERE B.name='" + (tagTableName ?? "").Replace("'", "''") + "' AND A.name='" + (
                     {
                         string relCode = dataSource[codeInfo[0]].ToString();
                         int codeLength = Convert.ToInt32(codeInfo[1]);
-                        code = code.Replace("${" + sub + "}", relCode.Substring(relCode.Length - codeLength, codeLength));
+                        // A value shorter than the length asked for is taken whole.
+                        code = code.Replace("${" + sub + "}", relCode.Substring(Math.Max(0, relCode.Length - codeLength)));
                     }
                     else
                     {

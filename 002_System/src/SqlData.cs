@@ -139,8 +139,8 @@ namespace System
 
         #region 开始事务
         /// <summary>
-        /// Opens the connection this instance uses for every later call until EndTransaction or
-        /// Dispose commits and closes it.
+        /// Opens the connection this instance uses for every later call until EndTransaction
+        /// commits and closes it, or Dispose rolls back and closes it.
         /// </summary>
         public SqlTransaction StartTransaction()
         {
@@ -150,12 +150,13 @@ namespace System
             return this.trans;
         }
         /// <summary>
-        /// Commits and closes the transaction started by StartTransaction; after a commit or
-        /// rollback trans.Connection is null, and then nothing is done here.
+        /// Commits and closes the transaction started by StartTransaction; without one, or after a
+        /// commit or rollback (trans.Connection is null), nothing is committed. Later calls run
+        /// on connections of their own again.
         /// </summary>
         public void EndTransaction()
         {
-            if (trans.Connection != null)
+            if (trans != null && trans.Connection != null)
             {
                 if (trans != null && sqlconn.State == ConnectionState.Open)
                 {
@@ -164,6 +165,7 @@ namespace System
                 }
                 sqlconn.Dispose();
             }
+            trans = null;
         }
 
         #endregion
@@ -271,7 +273,7 @@ namespace System
                     // connection must stay open.
                     if (trans == null)
                     {
-                        SqlConn.Dispose();
+                        SqlConn?.Dispose();
                     }
                 }
 
@@ -404,7 +406,7 @@ namespace System
                 // here is disposed.
                 if (trans == null || trans.Connection == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
             }
         }
@@ -540,7 +542,7 @@ namespace System
                 // When the constructor itself threw, SqlConn is still null here.
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
 
                 if (EnableDebug)
@@ -821,7 +823,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
 
                 if (EnableDebug)
@@ -872,7 +874,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
                 if (EnableDebug)
                     throw new Exception(er.Message + sql);
@@ -973,7 +975,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
 
                 if (EnableDebug)
@@ -1164,7 +1166,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
                 throw;
             }
@@ -1245,8 +1247,9 @@ namespace System
             }
             finally
             {
-                // Close also runs when the bulk copy's constructor threw.
-                sqlBulkCopyObj.Close();
+                // Close also runs when the bulk copy's constructor threw, and then has nothing to
+                // close.
+                sqlBulkCopyObj?.Close();
             }
         }
 
@@ -1322,7 +1325,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
                 throw;
             }
@@ -1387,7 +1390,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
                 throw;
             }
@@ -1444,7 +1447,7 @@ namespace System
             {
                 if (trans == null)
                 {
-                    SqlConn.Dispose();
+                    SqlConn?.Dispose();
                 }
                 throw;
             }
@@ -1476,8 +1479,8 @@ namespace System
 
         #region Dispose
         /// <summary>
-        /// Commits any open transaction before closing; every exception is swallowed, so a failed
-        /// commit is not reported.
+        /// Rolls back a transaction that EndTransaction did not commit before closing; every
+        /// exception is swallowed.
         /// </summary>
         public void Dispose()
         {
@@ -1487,7 +1490,7 @@ namespace System
                 {
                     if (trans != null && sqlconn.State == ConnectionState.Open)
                     {
-                        trans.Commit();
+                        trans.Rollback();
                         trans.Dispose();
                     }
                     sqlconn.Dispose();

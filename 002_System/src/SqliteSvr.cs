@@ -126,9 +126,8 @@ namespace System
         /// </summary>
         public void EndTransaction()
         {
-            // This reads trans.Connection before the null check on the next line, so it throws if
-            // StartTransaction was never called.
-            if (this.trans.Connection != null)
+            // Without a started transaction there is nothing to do.
+            if (this.trans != null && this.trans.Connection != null)
             {
                 // Commit happens only while the connection is still open; the connection is then
                 // disposed whether or not a commit ran.
@@ -139,6 +138,8 @@ namespace System
                 }
                 this.sqlconn.Dispose();
             }
+            // Later calls run on connections of their own again.
+            this.trans = null;
         }
         /// <summary>
         /// 返回数据Reader
@@ -242,7 +243,7 @@ namespace System
                     // must stay open for later calls.
                     if (this.trans == null)
                     {
-                        sQLiteConnection.Dispose();
+                        sQLiteConnection?.Dispose();
                     }
                 }
                 return executeScalar;
@@ -386,7 +387,7 @@ namespace System
                 // released on failure too.
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
             }
         }
@@ -533,11 +534,10 @@ namespace System
             }
             catch (Exception ex)
             {
-                // If the constructor itself threw, sQLiteConnection is still null here and this
-                // call raises a NullReferenceException that hides the original error.
+                // If the constructor itself threw, sQLiteConnection is still null here.
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -809,8 +809,7 @@ namespace System
             SQLiteConnection sQLiteConnection = null;
             try
             {
-                // Here only trans is tested, not trans.Connection. After EndTransaction, trans is
-                // still set, so the disposed sqlconn would be used.
+                // Here only trans is tested, not trans.Connection; EndTransaction clears trans.
                 if (this.trans == null)
                 {
                     sQLiteConnection = new SQLiteConnection(this.ConnetString);
@@ -845,7 +844,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -901,7 +900,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -1007,7 +1006,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -1118,7 +1117,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 // The original exception is rethrown unchanged, unlike the query methods, which
                 // rewrap it.
@@ -1186,17 +1185,19 @@ namespace System
                 string sql = "INSERT INTO " + tableName + "([" + string.Join("],[", filed) + "]) VALUES(" + string.Join(",", filed.Select((f, i) => "@p" + i)) + ")";
                 // Both statements run on the same connection, so last_insert_rowid() returns the
                 // id of this insert.
-                SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", sQLiteConnection);
-                for (int i = 0; i < value.Count; i++)
+                using (SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", sQLiteConnection))
                 {
-                    // Every value is sent as a string, and null becomes "". Column affinity in
-                    // SQLite converts the text where it can.
-                    command.Parameters.AddWithValue("@p" + i, value[i] == null ? "" : value[i].ToString());
+                    for (int i = 0; i < value.Count; i++)
+                    {
+                        // Every value is bound as it is, so numbers and booleans keep their type
+                        // whatever the culture, and null is stored as NULL.
+                        command.Parameters.AddWithValue("@p" + i, value[i] ?? DBNull.Value);
+                    }
+                    command.Transaction = this.trans;
+                    // The table behind rows must have an "id" column, otherwise this throws
+                    // ArgumentException.
+                    rows["id"] = command.ExecuteScalar();
                 }
-                command.Transaction = this.trans;
-                // The table behind rows must have an "id" column, otherwise this throws
-                // ArgumentException. The SQLiteCommand is never disposed.
-                rows["id"] = command.ExecuteScalar();
 
                 if (this.trans == null)
                 {
@@ -1207,7 +1208,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 throw;
             }
@@ -1267,7 +1268,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    sQLiteConnection?.Dispose();
                 }
                 throw;
             }
@@ -1283,11 +1284,11 @@ namespace System
             {
                 if (this.sqlconn != null)
                 {
-                    // Dispose commits rather than rolls back, so leaving a using block ends an
-                    // open transaction with a commit.
+                    // A transaction that EndTransaction did not commit is rolled back, so leaving a
+                    // using block on an exception keeps no partial changes.
                     if (this.trans != null && this.sqlconn.State == ConnectionState.Open)
                     {
-                        this.trans.Commit();
+                        this.trans.Rollback();
                         this.trans.Dispose();
                     }
                     this.sqlconn.Dispose();

@@ -25,12 +25,14 @@ namespace QuadeLia.Tests
             var unset = new CustomCode(null);
             Assert.Equal("", unset.GetCustomCode(new Dictionary<string, object>()));
             Assert.Throws<ApplicationException>(() => unset.GetConfigInfo());
+            Assert.Throws<ApplicationException>(() => unset.SetCustomCode(1, "orders", "select 1"));
 
             unset.SetConfigInfo(new Dictionary<string, string> { { "customCodeRule", "PO-${year}-${serial,3}-${missing}${none}" }, { "tagfield", "code" } });
             var code = new CustomCode(null);
 
             Assert.Equal("code", code.GetConfigInfo()["tagfield"]);
             Assert.Equal("PO-2024-123-", code.GetCustomCode(new Dictionary<string, object> { { "year", 2024 }, { "serial", "000123" }, { "none", DBNull.Value } }));
+            Assert.Equal("PO-2024-7-", code.GetCustomCode(new Dictionary<string, object> { { "year", 2024 }, { "serial", 7 } }));
         }
 
         [Fact]
@@ -87,6 +89,7 @@ namespace QuadeLia.Tests
             Assert.Equal(new[] { 3, 5 }, items.Select(x => x.Qty));
             Assert.Null(items[1].Name);
             Assert.Null(data.GetModelList<List<Item>>(table.Clone()));
+            Assert.StartsWith("Format of the initialization string", Assert.Throws<Exception>(() => new SqlData("Server").SingleRow("select 1")).Message);
         }
     }
 }

@@ -74,10 +74,20 @@ namespace QuadeLia.Tests
             data.StartTransaction();
             data.NonQuery("insert into log (text) values ('kept')");
             data.EndTransaction();
+            Assert.Equal("kept", data.Table("select text from log").Rows[0][0]);
 
             SqlData other = Open("transactions");
             Assert.Equal("kept", other.GetSingle("select text from log"));
             Assert.Throws<ApplicationException>(() => other.NonQueryWithTrans("insert into log (text) values ('lost'); insert into missing values (1)"));
+            Assert.Throws<Exception>(() =>
+            {
+                using (SqlData half = Open("transactions"))
+                {
+                    half.StartTransaction();
+                    half.NonQuery("insert into log (text) values ('half')");
+                    half.NonQuery("insert into missing values (1)");
+                }
+            });
             Assert.Equal(1, other.GetSingle("select count(*) from log"));
         }
 
@@ -106,6 +116,11 @@ namespace QuadeLia.Tests
             stored.Rows[1].Delete();
             data.BulkUpdate("items", stored.Select(null, null, DataViewRowState.ModifiedCurrent | DataViewRowState.Deleted));
             Assert.Equal(new[] { "first/1", "a/7", "c/" }, data.GetMultiRow("select * from items order by id").Select(x => x["name"] + "/" + x["qty"]));
+
+            // A transaction rolled back by hand leaves no connection for the bulk copy.
+            data.StartTransaction();
+            data.trans.Rollback();
+            Assert.Throws<ArgumentNullException>(() => data.BulkInsert("items", table.Select()));
         }
 
         [Fact]
@@ -116,10 +131,13 @@ namespace QuadeLia.Tests
             data.NonQuery("create table orders (id integer primary key, year int, code nvarchar(50)); insert into orders (year) values (2026), (2027)");
             data.NonQuery("insert into T_SYS_CutomCode (ruleId, defGen, defGenCode, genCode, tagfield, ruleCode) values "
                 + "('year', 1, 'select year from orders where id = {0}', 'unused', 'code', null), "
-                + "('order', 0, null, 'select year, ''0000'' || id serial from orders where id = {0}', 'code', 'ORD-${year}-${serial,4}')");
+                + "('order', 0, null, 'select year, ''0000'' || id serial from orders where id = {0}', 'code', 'ORD-${year}-${serial,4}'), "
+                + "('short', 0, null, 'select year, id from orders where id = {0}', 'code', 'S-${year}-${id,4}')");
 
             Assert.Equal(2027, CustomCode.GenCode("year", 2, data));
             Assert.Equal("ORD-2026-0001", CustomCode.GenCode("order", 1, data));
+            Assert.Equal("S-2027-2", CustomCode.GenCode("short", 2, data));
+            Assert.Equal("指定的编码生成规则未查询到目标数据行！", Assert.Throws<ApplicationException>(() => CustomCode.GenCode("order", 9, data)).Message);
             Assert.Equal("指定的编码生成规则不存在或已删除！", Assert.Throws<ApplicationException>(() => CustomCode.GenCode("none", 1, data)).Message);
 
             new CustomCode(null).SetConfigInfo(new Dictionary<string, string> { { "customCodeRule", "PO-${year}-${id}" }, { "tagfield", "code" } });

@@ -80,8 +80,19 @@ namespace QuadeLia.Tests
             db.NonQuery("insert into item(name) values('trans')");
             Assert.Equal(1L, db.GetSingle("select count(*) from item where name = 'trans'"));
             db.EndTransaction();
+            Assert.Equal(4, db.Table("select * from item").Rows.Count);
             var other = new System.SqliteSvr("Data Source=" + path);
             Assert.Equal(1L, other.GetSingle("select count(*) from item where name = 'trans'"));
+            Assert.Throws<Exception>(() =>
+            {
+                using (var half = new System.SqliteSvr("Data Source=" + path))
+                {
+                    half.StartTransaction();
+                    half.NonQuery("insert into item(name) values('half')");
+                    half.NonQuery("insert into missing values(1)");
+                }
+            });
+            Assert.Equal(0L, other.GetSingle("select count(*) from item where name = 'half'"));
 
             Assert.Throws<ApplicationException>(() => other.NonQueryWithTrans("insert into item(name) values('lost'); insert into missing values(1)"));
             Assert.Equal(0L, other.GetSingle("select count(*) from item where name = 'lost'"));
@@ -110,6 +121,7 @@ namespace QuadeLia.Tests
             db.InsertWithResult("item", one);
             Assert.Equal(db.GetSingle("select id from item where name = 'clip'"), one["id"]);
             Assert.Equal(0, db.GetSingle("select qty from item where name = 'clip'"));
+            Assert.Equal(1L, db.GetSingle("select note is null from item where name = 'clip'"));
 
             DataRow two = schema.NewRow();
             two["name"] = "tape";
