@@ -79,9 +79,8 @@ public class SqliteSvr : IDisposable
     /// </summary>
     public void EndTransaction()
     {
-        // Committing also disposes the shared connection, so each SqliteSvr holds only one
-        // transaction over its lifetime.
-        if (trans.Connection != null)
+        // Committing also disposes the shared connection; the next call opens a new one.
+        if (trans != null && trans.Connection != null)
         {
             if (trans != null && sqlconn.State == ConnectionState.Open)
             {
@@ -89,7 +88,9 @@ public class SqliteSvr : IDisposable
                 trans.Dispose();
             }
             sqlconn.Dispose();
+            sqlconn = null;
         }
+        trans = null;
     }
 
     /// <summary>
@@ -745,9 +746,9 @@ public class SqliteSvr : IDisposable
             using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, trans.Connection))
             {
                 da.SelectCommand.Transaction = trans;
-                da.UpdateCommand.Transaction = trans;
-                da.DeleteCommand.Transaction = trans;
-                da.InsertCommand.Transaction = trans;
+                if (da.UpdateCommand != null) da.UpdateCommand.Transaction = trans;
+                if (da.DeleteCommand != null) da.DeleteCommand.Transaction = trans;
+                if (da.InsertCommand != null) da.InsertCommand.Transaction = trans;
                 da.Fill(dt);
             }
             return dt;
@@ -837,9 +838,9 @@ public class SqliteSvr : IDisposable
             using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, trans.Connection))
             {
                 da.SelectCommand.Transaction = trans;
-                da.UpdateCommand.Transaction = trans;
-                da.DeleteCommand.Transaction = trans;
-                da.InsertCommand.Transaction = trans;
+                if (da.UpdateCommand != null) da.UpdateCommand.Transaction = trans;
+                if (da.DeleteCommand != null) da.DeleteCommand.Transaction = trans;
+                if (da.InsertCommand != null) da.InsertCommand.Transaction = trans;
                 da.Fill(ds);
             }
             return ds;
@@ -1007,18 +1008,20 @@ public class SqliteSvr : IDisposable
             // Values are passed as @p0, @p1 and so on, in the same order as the columns.
             string sql = @"INSERT INTO " + tableName + "([" + string.Join("],[", columns) + "]) VALUES(" +
                 string.Join(",", paramNames) + @")" + @";select last_insert_rowid() as id;";
-            SQLiteCommand cmd = new SQLiteCommand(sql, conn);
-            for (int index = 0; index < values.Count; index++)
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
             {
-                // Every value is bound as a string, and null or DBNull becomes "". The column's
-                // affinity in the table decides how SQLite stores the text.
-                cmd.Parameters.AddWithValue(paramNames[index], values[index] == null || values[index] == DBNull.Value ? "" : values[index].ToString());
+                for (int index = 0; index < values.Count; index++)
+                {
+                    // Every value is bound as it is, so numbers and booleans keep their type
+                    // whatever the culture, and null or DBNull is stored as NULL.
+                    cmd.Parameters.AddWithValue(paramNames[index], values[index] ?? DBNull.Value);
+                }
+                cmd.Transaction = trans;
+                // The batch ends with "select last_insert_rowid()", so ExecuteScalar returns the new
+                // row's rowid. It is written back into the row's "id" column, so the row's table must
+                // have a column named "id".
+                rows["id"] = cmd.ExecuteScalar();
             }
-            cmd.Transaction = trans;
-            // The batch ends with "select last_insert_rowid()", so ExecuteScalar returns the new
-            // row's rowid. It is written back into the row's "id" column, so the row's table must
-            // have a column named "id".
-            rows["id"] = cmd.ExecuteScalar();
 
             if (trans == null)
             {
@@ -1117,11 +1120,11 @@ public class SqliteSvr : IDisposable
         {
             if (sqlconn != null)
             {
-                // Disposing commits any open transaction rather than rolling it back. Errors
-                // raised during commit or close are swallowed.
+                // A transaction that EndTransaction did not commit is rolled back. Errors raised
+                // during rollback or close are swallowed.
                 if (trans != null && sqlconn.State == ConnectionState.Open)
                 {
-                    trans.Commit();
+                    trans.Rollback();
                     trans.Dispose();
                 }
                 sqlconn.Dispose();

@@ -24,12 +24,43 @@ namespace QuadeLia.Tests
             }
 
             var inTrans = new SqliteSvr();
-            inTrans.StartTransaction();
+            var transaction = inTrans.StartTransaction();
             inTrans.NonQuery("insert into t_client_test(name) values('d')");
             DataTable page = inTrans.Table("select name from t_client_test order by id", 2, 5, out int count);
+            Assert.Equal(4, inTrans.Table("select name from t_client_test", transaction).Rows.Count);
+            Assert.Equal(4, inTrans.DataSet("select name from t_client_test", transaction).Tables[0].Rows.Count);
             inTrans.EndTransaction();
             Assert.Equal(new object[] { "c", "d" }, page.Rows.Cast<DataRow>().Select(x => x[0]));
             Assert.Equal(2, count);
+
+            // Leaving a using block on an error rolls the open transaction back.
+            Assert.Throws<Exception>(() =>
+            {
+                using (var half = new SqliteSvr())
+                {
+                    half.StartTransaction();
+                    half.NonQuery("insert into t_client_test(name) values('half')");
+                    half.NonQuery("insert into missing values(1)");
+                }
+            });
+            Assert.Equal(0L, db.GetSingle("select count(*) from t_client_test where name = 'half'"));
+        }
+
+        [Fact]
+        public void ClientSqliteSvr_InsertWithResultKeepsValueTypes()
+        {
+            var db = new SqliteSvr();
+            db.NonQuery("create table if not exists t_client_typed(id integer primary key, flag integer, note text)");
+            var typed = new DataTable();
+            typed.Columns.Add("id", typeof(long)).AutoIncrement = true;
+            typed.Columns.Add("flag", typeof(bool));
+            typed.Columns.Add("note", typeof(string));
+            DataRow row = typed.NewRow();
+            row["flag"] = true;
+
+            db.InsertWithResult("t_client_typed", row);
+
+            Assert.Equal("integer/null", db.GetSingle("select typeof(flag) || '/' || typeof(note) from t_client_typed where id = " + row["id"]));
         }
 
         static System.SqliteSvr NewDb(out string path)
