@@ -130,12 +130,23 @@ public static class ConvertX
     /// <param name="defaultValue">默认值</param>
     public static bool ToBoolean(object obj, bool defaultValue)
     {
-        // Any value type goes through Convert.ToByte: only 1 is true, so 2 or 1.0m are false and
-        // values over 255 or below 0 throw. A null obj throws before this check.
+        // A null or DBNull value gives the default, as in the other converters.
+        if (obj == null || obj == DBNull.Value)
+        {
+            return defaultValue;
+        }
+        // A number is true when it is not zero; a value type with no truth value, such as a date,
+        // gives the default.
         if (obj.GetType().IsValueType)
         {
-            if (Convert.ToByte(obj) == 1) return true;
-            else return false;
+            try
+            {
+                return Convert.ToBoolean(obj);
+            }
+            catch
+            {
+                return defaultValue;
+            }
         }
         bool result;
         // Strings are parsed as "true"/"false", case-insensitive; anything else gives the default.

@@ -17,8 +17,8 @@
         #region 读取excel文件的特定的sheet页全部内容
 
         /// <summary>
-        /// Throws ApplicationException when the path does not exist; the file is opened for read
-        /// and write, so a file locked by another program makes File.Open throw.
+        /// Throws ApplicationException when the path does not exist; the file is opened for reading
+        /// only, and shared, so a read-only file or one open in another program can be read.
         /// </summary>
         public static Dictionary<string, ISheet> ReadExcel(string excelFile)
         {
@@ -27,7 +27,7 @@
                 throw new ApplicationException(excelFile + "文件不存在或已被删除！");
             }
 
-            using (FileStream fileStream = System.IO.File.Open(excelFile, FileMode.Open, FileAccess.ReadWrite))
+            using (FileStream fileStream = System.IO.File.Open(excelFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 return ReadExcel(fileStream);
             }
@@ -76,8 +76,8 @@
         #region 导出到datatable
 
         /// <summary>
-        /// Row colRowNum holds the headers and data starts on the next row. A null header row
-        /// throws here; a non-text header cell throws on StringCellValue.
+        /// Row colRowNum holds the headers, from its first cell on, and data starts on the next
+        /// row. A null header row throws here; a non-text header cell throws on StringCellValue.
         /// </summary>
         public static DataTable ExportToDataTable(ISheet sheet, int colRowNum)
         {
@@ -88,25 +88,24 @@
             int colCount = cellCountRow.LastCellNum;
             for (int j = cellCountRow.FirstCellNum; j < cellCountRow.LastCellNum; j++)
             {
-                string item = cellCountRow.Cells[j].StringCellValue;
+                string item = cellCountRow.GetCell(j)?.StringCellValue;
                 if (string.IsNullOrWhiteSpace(item))
                 {
-                    // The first blank header ends the column list, so later columns are dropped
-                    // even if they have headers.
+                    // The first blank or missing header ends the column list, so later columns are
+                    // dropped even if they have headers.
                     colCount = j;
                     break;
                 }
-                if (!dt.Columns.Contains(item))
+                if (!dt.Columns.Contains(item.Trim()))
                 {
-                    // A header trimmed to an existing name would still throw; the duplicate check
-                    // runs on the untrimmed text.
-                    dt.Columns.Add(cellCountRow.Cells[j].StringCellValue.Trim(), typeof(string));
+                    dt.Columns.Add(item.Trim(), typeof(string));
                 }
                 else
                 {
-                    // Only one level of suffix is tried: a third "Name" gives "Name1" again and
-                    // Add throws.
-                    dt.Columns.Add(cellCountRow.Cells[j].StringCellValue.Trim() + "1", typeof(string));
+                    // A repeated header takes the first free number: Name1, Name2 and so on.
+                    int suffix = 1;
+                    while (dt.Columns.Contains(item.Trim() + suffix)) suffix++;
+                    dt.Columns.Add(item.Trim() + suffix, typeof(string));
                 }
             }
             for (int i = (colRowNum + 1); i < sheet.LastRowNum + 1; i++)
@@ -115,12 +114,11 @@
                 if (tetr != null)
                 {
                     row = dt.NewRow();
-                    // Cells are read by absolute index from 0, while headers started at
-                    // FirstCellNum, so the two line up only when the header row starts in column
-                    // 0.
-                    for (int j = 0; j < colCount; j++)//EXCEL列数循环
+                    // Cells are read from the header row's first column, so column j of the table
+                    // is sheet column FirstCellNum + j.
+                    for (int j = 0; j < colCount - cellCountRow.FirstCellNum; j++)//EXCEL列数循环
                     {
-                        ICell cell = tetr.GetCell(j);
+                        ICell cell = tetr.GetCell(cellCountRow.FirstCellNum + j);
                         if (cell == null)
                         {
                             // Blank, error and unknown cells leave the field DBNull, whereas
@@ -252,11 +250,10 @@
                 case CellType.Blank:
                     return "";
                 case CellType.Error: //ERROR:    
-                    return cell.StringCellValue.Trim();
+                    return FormulaError.ForInt(cell.ErrorCellValue).String;
                 case CellType.Formula: //FORMULA:     
-                    // A formula cell with a text result throws here, since only the numeric value
-                    // is read.
-                    return cell.NumericCellValue.ToString().Trim('\n', '\r', '\t');
+                    // A formula cell shows its cached result, of whatever type.
+                    return GetCellValue(cell, cell.CachedFormulaResultType);
                 default:
                     return "";
             }

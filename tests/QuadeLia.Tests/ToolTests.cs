@@ -86,10 +86,13 @@ namespace QuadeLia.Tests
             Assert.Equal(new DateTime(2020, 1, 2), ConvertX.ToDateTime("2020-01-02"));
             Assert.Equal(new DateTime(2000, 1, 1), ConvertX.ToDateTime("x", new DateTime(2000, 1, 1)));
             Assert.True(ConvertX.ToBoolean(1));
-            Assert.False(ConvertX.ToBoolean(2));
+            Assert.True(ConvertX.ToBoolean(2));
+            Assert.False(ConvertX.ToBoolean(0L));
             Assert.True(ConvertX.ToBoolean("TRUE"));
             Assert.True(ConvertX.ToBoolean("yes", true));
-            Assert.Throws<OverflowException>(() => ConvertX.ToBoolean(300));
+            Assert.True(ConvertX.ToBoolean(300));
+            Assert.True(ConvertX.ToBoolean(null, true));
+            Assert.True(ConvertX.ToBoolean(new DateTime(2020, 1, 2), true));
         }
 
         [Theory]
@@ -109,18 +112,37 @@ namespace QuadeLia.Tests
             first.CreateCell(2).SetCellValue(true);
             stock.CreateRow(2).CreateCell(0).SetCellValue("Ink");
             book.CreateSheet("Notes").CreateRow(0).CreateCell(0).SetCellValue("Total");
+            // Headers from column B, ended by a missing cell; a text formula and an error below.
+            ISheet offset = book.CreateSheet("Offset");
+            IRow offsetHeader = offset.CreateRow(0);
+            offsetHeader.CreateCell(1).SetCellValue("Item");
+            offsetHeader.CreateCell(2).SetCellValue("Note");
+            offsetHeader.CreateCell(4).SetCellValue("Gone");
+            IRow offsetRow = offset.CreateRow(1);
+            offsetRow.CreateCell(1).SetCellValue("pen");
+            offsetRow.CreateCell(2).SetCellFormula("\"a\"&\"b\"");
+            offsetRow.CreateCell(3).SetCellErrorValue(FormulaError.DIV0.Code);
+            book.GetCreationHelper().CreateFormulaEvaluator().EvaluateFormulaCell(offsetRow.GetCell(2));
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + extension);
             using (var file = File.Create(path)) book.Write(file);
 
-            Dictionary<string, ISheet> sheets = ExcelOperation.ReadExcel(path);
+            Dictionary<string, ISheet> sheets;
+            // Another program holding the file open for reading does not stop it being read.
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                sheets = ExcelOperation.ReadExcel(path);
+            }
 
-            Assert.Equal(new[] { "Stock", "Notes" }, sheets.Keys);
+            Assert.Equal(new[] { "Stock", "Notes", "Offset" }, sheets.Keys);
             DataTable table = ExcelOperation.ExportToDataTable(sheets["Stock"], 0);
             Assert.Equal(new[] { "Name", "Qty", "Name1" }, table.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
             Assert.Equal(new object[] { " Pen", "3", "True" }, table.Rows[0].ItemArray);
             Assert.Equal(new object[] { "Ink", "", "" }, table.Rows[1].ItemArray);
             DataSet set = ExcelOperation.ExportToDataSet(sheets.Values.ToArray());
-            Assert.Equal(new[] { "Stock", "Notes" }, set.Tables.Cast<DataTable>().Select(x => x.TableName));
+            Assert.Equal(new[] { "Stock", "Notes", "Offset" }, set.Tables.Cast<DataTable>().Select(x => x.TableName));
+            DataTable shifted = set.Tables["Offset"];
+            Assert.Equal(new[] { "Item", "Note" }, shifted.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+            Assert.Equal(new object[] { "pen", "ab" }, shifted.Rows[0].ItemArray);
             Assert.Equal(new Point(0, 1), ExcelOperation.FindCellValue(sheets.Values.ToArray(), out ISheet found, "Total"));
             Assert.Equal("Notes", found.SheetName);
             Assert.Equal(new Point(1, 1), ExcelOperation.FindCellValue(sheets.Values.ToArray(), out found, "Qty "));
@@ -129,6 +151,10 @@ namespace QuadeLia.Tests
             Assert.Equal("Pen", ExcelOperation.GetCellValue(first.GetCell(0), CellType.String));
             Assert.Equal("true", ExcelOperation.GetCellValue(first.GetCell(2), CellType.Boolean));
             Assert.Equal("", ExcelOperation.GetCellValue(null, CellType.String));
+            ICell formula = sheets["Offset"].GetRow(1).GetCell(2);
+            Assert.Equal("ab", ExcelOperation.GetCellValue(formula, formula.CellType));
+            Assert.Equal("#DIV/0!", ExcelOperation.GetCellValue(sheets["Offset"].GetRow(1).GetCell(3), CellType.Error));
+            Assert.Equal(new Point(2, 2), ExcelOperation.FindCellValue(sheets.Values.ToArray(), out found, "ab"));
             Assert.Throws<ApplicationException>(() => ExcelOperation.ReadExcel(path + ".missing"));
         }
     }
