@@ -1,3 +1,6 @@
+using PdfiumViewer;
+using QUALARA;
+using QuadeLia.InsepectClient.extr;
 using QuadeLia.InspectClient.Libs;
 using System;
 using System.Collections.Generic;
@@ -81,6 +84,11 @@ namespace QuadeLia.Tests
 
             Assert.Equal("Left one\r\nLeft two\r\nRight one\r\nRight two", fc.PageInfo[0].TextContent);
             Assert.Equal("Para one\r\nThe Title\r\nPara two a\r\nPara two b", fc.PageInfo[1].TextContent);
+            // A piece of text the page search does not find is left out.
+            using (PdfDocument doc = PdfDocument.Load(pdf))
+            {
+                Assert.Equal("Left one", Ext.SortByPageContent(doc, "Left one\r\nNot on the page", 0));
+            }
         }
 
         [Fact]
@@ -138,7 +146,28 @@ namespace QuadeLia.Tests
             Assert.Equal(error, page.Error);
             Assert.Equal(checkResult, page.CheckResult);
             Assert.Equal(records, page.RecIdList.Count);
-            Assert.All(page.CheckerRecord, x => Assert.Equal("invalid param", x.because));
+            Assert.All(page.CheckerRecord, x => Assert.Equal(checkResult, x.because));
+        }
+
+        [Fact]
+        public void Checks_EmptyReply_FlagPageAndStoreFailingRecords()
+        {
+            string pdf = NewPdf(new[] { (72, 700, 12, "Plain text") });
+            FileContent fc = Analyse(pdf, "", true, true, out Responder checker);
+            checker.Dispose();
+
+            PageContent page = fc.PageInfo.Single();
+            Assert.True(page.Error);
+            Assert.Equal(new[] { "text", "image" }, page.CheckerRecord.Select(x => x.contentType));
+            Assert.All(page.CheckerRecord, x => Assert.False(x.isPass));
+            Assert.Equal(2L, new SqliteSvr().GetSingle("select count(*) from t_checker_record where isPass = 0 and because = '200 OK' and fileName = '" + pdf + "'"));
+        }
+
+        [Fact]
+        public void DataItem_NamesImageQualitySubTypes()
+        {
+            Assert.Equal("图像清晰度", new DataItem { type = CheckerModelType.图像质量检测, subType = 0 }.subTypeName);
+            Assert.Equal("图像美观度", new DataItem { type = CheckerModelType.图像质量检测, subType = 1 }.subTypeName);
         }
 
         [Fact]

@@ -174,12 +174,12 @@ namespace QUALARA
                             default: return "";
                         }
                     case CheckerModelType.图像质量检测:
-                        // These labels are the same text as the political-sensitivity branch.
+                        // The image quality check scores clarity and aesthetics.
                         switch (subType)
                         {
-                            case 0: return "政治敏感";
+                            case 0: return "图像清晰度";
 
-                            case 1: return "公众人物";
+                            case 1: return "图像美观度";
 
                             default: return "";
                         }

@@ -124,10 +124,10 @@ namespace QuadeLia.InsepectClient.extr
                         }
 
                     }
-                    else
+                    else if (matches.Items.Count == 1)
                     {
-                        // With exactly one match, Wide is the summed width of all its bounds; with
-                        // zero matches this indexing throws.
+                        // With exactly one match, Wide is the summed width of all its bounds; a piece
+                        // the page search does not find is dropped.
                         var bounds = doc.GetTextBounds(new PdfTextSpan(pageNum, matches.Items[0].TextSpan.Offset, matches.Items[0].TextSpan.Length));
                         infolist.Add(new ContentX()
                         {

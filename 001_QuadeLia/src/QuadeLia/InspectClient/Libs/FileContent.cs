@@ -263,7 +263,8 @@ namespace QuadeLia.InspectClient.Libs
                         pc.CheckResult = response.ErrorMessage;
                     }
 
-                    BaiduCheckerResult result = JsonConvert.DeserializeObject<BaiduCheckerResult>(response.Content);
+                    // An empty reply, as when the service could not be reached, is a failed check.
+                    BaiduCheckerResult result = JsonConvert.DeserializeObject<BaiduCheckerResult>(response.Content) ?? throw new Exception(response.ErrorMessage ?? (int)response.StatusCode + " " + response.StatusDescription);
                     if (result != null && !string.IsNullOrWhiteSpace(result.error_msg))
                     {
                         pc.CheckResult = result.error_msg;
@@ -325,7 +326,13 @@ namespace QuadeLia.InspectClient.Libs
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                // A reply that can't be read or used marks the page and is recorded as a failed check.
+                pc.CheckResult = ex.Message;
+                pc.Error = true;
+                pc.CheckerRecord.Add(new CheckerResult { pagenumber = pagenumber, callTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), checkerSrc = "cloud", contentType = "image", isPass = false, because = ex.Message });
+            }
         }
 
         void ToTextCloud(PageContent pc, string filename, int pagenumber, string textContent, string tagSavePath)
@@ -349,7 +356,7 @@ namespace QuadeLia.InspectClient.Libs
                     pc.CheckResult = response.ErrorMessage;
                 }
 
-                BaiduCheckerResult result = JsonConvert.DeserializeObject<BaiduCheckerResult>(response.Content);
+                BaiduCheckerResult result = JsonConvert.DeserializeObject<BaiduCheckerResult>(response.Content) ?? throw new Exception(response.ErrorMessage ?? (int)response.StatusCode + " " + response.StatusDescription);
                 if (result != null)
                 {
                     if (!string.IsNullOrWhiteSpace(result.error_msg))
@@ -413,7 +420,12 @@ namespace QuadeLia.InspectClient.Libs
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                pc.CheckResult = ex.Message;
+                pc.Error = true;
+                pc.CheckerRecord.Add(new CheckerResult { pagenumber = pagenumber, callTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm"), checkerSrc = "cloud", contentType = "text", isPass = false, because = ex.Message });
+            }
         }
 
         #endregion
