@@ -4,6 +4,7 @@ using QuadeLia.InspectClient.Libs;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -34,6 +35,14 @@ namespace QuadeLia.Tests
             string big = Path.Combine(hot, "big-sample.pdf");
             File.WriteAllBytes(big, new byte[1536]);
             var db = new SqliteSvr();
+            // A hot folder that is not there leaves the list empty on a refresh.
+            db.NonQuery("delete from t_base_var where [key] = 'HotfolderPath'");
+            db.NonQuery("insert into t_base_var([key], value) values('HotfolderPath', '" + hot + "-missing')");
+            using (var missing = new FrmHotFileList())
+            {
+                typeof(FrmHotFileList).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(missing, new object[] { null, EventArgs.Empty });
+                Assert.Empty(missing.Controls.OfType<ListView>().Single().Items);
+            }
             db.NonQuery("delete from t_base_var where [key] = 'HotfolderPath'");
             db.NonQuery("insert into t_base_var([key], value) values('HotfolderPath', '" + hot + "')");
             SysVar.textDetection = false;

@@ -31,10 +31,10 @@ namespace QuadeLia.InsepectClient.setting
             // The list is rebuilt from scratch each tick, so any selection or scroll position is
             // lost on every refresh.
             listView1.Items.Clear();
-            // Reads the hot folder path from the settings table; with no row the list simply stays
-            // empty.
+            // Reads the hot folder path from the settings table; with no row, or no such folder,
+            // the list simply stays empty.
             object o = sqlitesvr.GetSingle("select [value] from t_base_var where [key]='HotfolderPath'");
-            if (o == null)
+            if (o == null || !Directory.Exists(o.ToString()))
             {
                 return;
             }
@@ -49,6 +49,11 @@ namespace QuadeLia.InsepectClient.setting
                 lvi.Text = fName;
 
                 FileInfo fi = new FileInfo(item);
+                // A file analysed and moved out since the scan is left out.
+                if (!fi.Exists)
+                {
+                    continue;
+                }
                 string fs = "";
                 // Sizes above 1 MiB show in MB, above 1 KiB in KB, else in bytes; e.g. 1536 bytes
                 // shows as "1.50KB".
