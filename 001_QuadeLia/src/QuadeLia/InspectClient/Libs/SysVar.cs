@@ -379,7 +379,7 @@ namespace QuadeLia.InspectClient.Libs
             try
             {
                 var al = to.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                MailMessage msg = new MailMessage();
+                using MailMessage msg = new MailMessage();
                 foreach (var item in al)
                 {
                     if (!string.IsNullOrWhiteSpace(item))
@@ -391,8 +391,8 @@ namespace QuadeLia.InspectClient.Libs
                 msg.From = new MailAddress("automail@notify.example", "auto mail server");
                 msg.Subject = subject;
                 msg.Body = body;
-                msg.IsBodyHtml = true;
-                SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["smtpHost"] ?? "smtpdm.aliyun.com", 80);
+                msg.IsBodyHtml = isBodyHtml;
+                using SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["smtpHost"] ?? "smtpdm.aliyun.com", 80);
 
                 smtp.EnableSsl = true;
                 NetworkCredential nc = new NetworkCredential("automail@notify.example", "<SMTP_PASSWORD>");
