@@ -30,7 +30,7 @@ namespace QuadeLia.InsepectClient.extr
         /// <summary>
         /// 内容集
         /// </summary>
-        public List<ContentX> Contects
+        public List<ContentX> Contents
         {
             get { return _contents; }
         }
@@ -43,13 +43,12 @@ namespace QuadeLia.InsepectClient.extr
             {
                 // The rectangle spans from the smallest X to the largest right edge, and
                 // vertically between the largest Y and the smallest Y plus height.
-                var x1 = Contects.Min(x => x.X);
-                var x2 = Contects.Max(x => x.X + x.Wide);
+                var x1 = Contents.Min(x => x.X);
+                var x2 = Contents.Max(x => x.X + x.Wide);
 
-                var y1 = Contects.Max(x => x.Y);
-                var w = Contects.Max(x => x.X + x.Wide);
+                var y1 = Contents.Max(x => x.Y);
 
-                var y2 = Contects.Min(x => x.Y + x.High);
+                var y2 = Contents.Min(x => x.Y + x.High);
 
                 return new System.Drawing.RectangleF(x1, y1, x2 - x1, y2 - y1);
             }
@@ -62,8 +61,8 @@ namespace QuadeLia.InsepectClient.extr
         {
             get
             {
-                var y1 = Contects.Max(x => x.Y);
-                var y2 = Contects.Min(x => x.Y + x.High);
+                var y1 = Contents.Max(x => x.Y);
+                var y2 = Contents.Min(x => x.Y + x.High);
                 // Divides by the item count, with 1 used only when empty; an empty region still
                 // throws earlier because Max and Min need items.
                 return (y2 - y1) / (_contents.Count == 0 ? 1 : _contents.Count);
@@ -98,28 +97,28 @@ namespace QuadeLia.InsepectClient.extr
             // CRLF, CR and LF alike.
             foreach (var item in str.Split("\r\n".ToArray(), StringSplitOptions.RemoveEmptyEntries))
             {
-                var parrs = item.Replace("\uFFFE", "\r\n").Split("\r\n".ToArray(), StringSplitOptions.RemoveEmptyEntries);
-                foreach (var parr in parrs)
+                var parts = item.Replace("\uFFFE", "\r\n").Split("\r\n".ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                foreach (var part in parts)
                 {
-                    var matches = doc.Search(parr, true, false, pageNum);
+                    var matches = doc.Search(part, true, false, pageNum);
                     // When a piece occurs several times, the first match whose offset is not
                     // already taken by an earlier piece of the same text is used; if all are taken
                     // the piece is dropped.
                     if (matches.Items.Count > 1)
                     {
-                        if (matches.Items.Any(x => { return !infolist.Any(y => (y.Offset + y.Text.IndexOf(parr.Trim()) == x.TextSpan.Offset) && y.Text.Contains(parr.Trim())); }))
+                        if (matches.Items.Any(x => { return !infolist.Any(y => (y.Offset + y.Text.IndexOf(part.Trim()) == x.TextSpan.Offset) && y.Text.Contains(part.Trim())); }))
                         {
-                            var item3 = matches.Items.First(x => { return !infolist.Any(y => (y.Offset + y.Text.IndexOf(parr.Trim()) == x.TextSpan.Offset) && y.Text.Contains(parr.Trim())); });
-                            var bounds = doc.GetTextBounds(new PdfTextSpan(pageNum, item3.TextSpan.Offset, item3.TextSpan.Length));
+                            var match = matches.Items.First(x => { return !infolist.Any(y => (y.Offset + y.Text.IndexOf(part.Trim()) == x.TextSpan.Offset) && y.Text.Contains(part.Trim())); });
+                            var bounds = doc.GetTextBounds(new PdfTextSpan(pageNum, match.TextSpan.Offset, match.TextSpan.Length));
 
                             infolist.Add(new ContentX()
                             {
-                                Text = parr.Replace('\uFFFE', ' '),
+                                Text = part.Replace('\uFFFE', ' '),
                                 X = bounds[0].Bounds.X,
                                 Y = bounds[0].Bounds.Y,
                                 Wide = bounds[0].Bounds.Width,
                                 High = bounds[0].Bounds.Height,
-                                Offset = item3.TextSpan.Offset
+                                Offset = match.TextSpan.Offset
                             });
                         }
 
@@ -131,7 +130,7 @@ namespace QuadeLia.InsepectClient.extr
                         var bounds = doc.GetTextBounds(new PdfTextSpan(pageNum, matches.Items[0].TextSpan.Offset, matches.Items[0].TextSpan.Length));
                         infolist.Add(new ContentX()
                         {
-                            Text = parr.Replace('\uFFFE', ' '),
+                            Text = part.Replace('\uFFFE', ' '),
                             X = bounds[0].Bounds.X,
                             Y = bounds[0].Bounds.Y,
                             Wide = bounds.Sum(x => x.Bounds.Width),
@@ -153,31 +152,31 @@ namespace QuadeLia.InsepectClient.extr
 
             List<ContentX> contextlist = srcContext.ToList();
             // First() throws on empty input, so callers must pass at least one item.
-            ContentX ui = contextlist.First();
-            TextRegion tx2 = new TextRegion();
-            tx2.Contects.Add(ui);
-            tr.Add(tx2);
-            contextlist.Remove(ui);
+            ContentX last = contextlist.First();
+            TextRegion region = new TextRegion();
+            region.Contents.Add(last);
+            tr.Add(region);
+            contextlist.Remove(last);
             while (contextlist.Count > 0)
             {
-                ContentX uii = contextlist.First();
+                ContentX next = contextlist.First();
 
                 // An item joins the current region when it lies below the previous one (smaller Y)
                 // and the vertical gap is under 2.5 times the larger height; e.g. heights 10 and
                 // 12 allow a gap under 30.
-                if (Math.Abs(ui.Y + ui.High - uii.Y) < Math.Abs(Math.Max(uii.High, ui.High)) * 2.5f && ui.Y > uii.Y)
+                if (Math.Abs(last.Y + last.High - next.Y) < Math.Abs(Math.Max(next.High, last.High)) * 2.5f && last.Y > next.Y)
                 {
-                    ui = uii;
-                    tx2.Contects.Add(uii);
-                    contextlist.Remove(uii);
+                    last = next;
+                    region.Contents.Add(next);
+                    contextlist.Remove(next);
                 }
                 else
                 {
-                    tx2 = new TextRegion();
-                    tx2.Contects.Add(uii);
-                    tr.Add(tx2);
-                    contextlist.Remove(uii);
-                    ui = uii;
+                    region = new TextRegion();
+                    region.Contents.Add(next);
+                    tr.Add(region);
+                    contextlist.Remove(next);
+                    last = next;
                 }
             }
             // Regions are returned with the largest Y first.
@@ -249,16 +248,16 @@ namespace QuadeLia.InsepectClient.extr
             if (regions.Length > 0)
             {
                 TextRegion tRegion = regions.OrderBy(x => x.Rectangle.X).First();
-                // doman is the right edge of the left-most region; the first region in the array
+                // rightEdge is the right edge of the left-most region; the first region in the array
                 // starting left of it is returned.
-                float doman = tRegion.Rectangle.X + tRegion.Rectangle.Width;
+                float rightEdge = tRegion.Rectangle.X + tRegion.Rectangle.Width;
                 foreach (TextRegion tr in regions)
                 {
                     if (tr == tRegion)
                     {
                         return tr;
                     }
-                    if (tr.Rectangle.X < doman)
+                    if (tr.Rectangle.X < rightEdge)
                     {
 
                         return tr;
