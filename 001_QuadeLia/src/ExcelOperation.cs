@@ -61,11 +61,10 @@
 
             for (int i = 0; i < workbook.NumberOfSheets; i++)
             {
-                ISheet tmpWorkd = workbook.GetSheetAt(i);
-                if (tmpWorkd != null)
+                ISheet sheet = workbook.GetSheetAt(i);
+                if (sheet != null)
                 {
-                    var tableName = tmpWorkd.SheetName;
-                    dictionary.Add(tableName, tmpWorkd);
+                    dictionary.Add(sheet.SheetName, sheet);
                 }
 
             }
@@ -84,7 +83,7 @@
             DataTable dt = new DataTable();
             dt.TableName = sheet.SheetName;
             DataRow row;
-            IRow cellCountRow = (IRow)sheet.GetRow(colRowNum);
+            IRow cellCountRow = sheet.GetRow(colRowNum);
             int colCount = cellCountRow.LastCellNum;
             for (int j = cellCountRow.FirstCellNum; j < cellCountRow.LastCellNum; j++)
             {
@@ -110,15 +109,15 @@
             }
             for (int i = (colRowNum + 1); i < sheet.LastRowNum + 1; i++)
             {
-                IRow tetr = (IRow)sheet.GetRow(i);//EXCEL内容第一行开始循环
-                if (tetr != null)
+                IRow dataRow = sheet.GetRow(i);//EXCEL内容第一行开始循环
+                if (dataRow != null)
                 {
                     row = dt.NewRow();
                     // Cells are read from the header row's first column, so column j of the table
                     // is sheet column FirstCellNum + j.
                     for (int j = 0; j < colCount - cellCountRow.FirstCellNum; j++)//EXCEL列数循环
                     {
-                        ICell cell = tetr.GetCell(cellCountRow.FirstCellNum + j);
+                        ICell cell = dataRow.GetCell(cellCountRow.FirstCellNum + j);
                         if (cell == null)
                         {
                             // Blank, error and unknown cells leave the field DBNull, whereas
@@ -172,12 +171,12 @@
         /// </summary>
         public static DataSet ExportToDataSet(ISheet[] sheets)
         {
-            DataSet dt = new DataSet();
+            DataSet ds = new DataSet();
             foreach (ISheet item in sheets)
             {
-                dt.Tables.Add(ExportToDataTable(item, 0));
+                ds.Tables.Add(ExportToDataTable(item, 0));
             }
-            return dt;
+            return ds;
         }
 
         #endregion
