@@ -83,7 +83,7 @@ namespace QUALARA
         {
             get
             {
-                switch ((CheckerModelType)type)
+                switch (type)
                 {
                     case CheckerModelType.百度官方违禁图库:
                         if (subType == 0) return "百度官方违禁图";

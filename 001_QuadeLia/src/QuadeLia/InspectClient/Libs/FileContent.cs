@@ -154,22 +154,22 @@ namespace QuadeLia.InspectClient.Libs
             float newWidth, newHeight;
             if (width.Equals(0))
             {
-                newWidth = (float)height / (float)bitmap.Size.Height * bitmap.Width;
+                newWidth = (float)height / bitmap.Size.Height * bitmap.Width;
                 newHeight = height;
             }
             else if (height.Equals(0))
             {
                 newWidth = width;
-                newHeight = (float)width / (float)bitmap.Size.Width * bitmap.Height;
+                newHeight = (float)width / bitmap.Size.Width * bitmap.Height;
             }
-            else if ((float)width / (float)bitmap.Size.Width * bitmap.Size.Height <= height)
+            else if ((float)width / bitmap.Size.Width * bitmap.Size.Height <= height)
             {
                 newWidth = width;
-                newHeight = (float)width / (float)bitmap.Size.Width * bitmap.Height;
+                newHeight = (float)width / bitmap.Size.Width * bitmap.Height;
             }
             else
             {
-                newWidth = (float)height / (float)bitmap.Size.Height * bitmap.Width;
+                newWidth = (float)height / bitmap.Size.Height * bitmap.Width;
                 newHeight = height;
             }
 
@@ -443,7 +443,7 @@ namespace QuadeLia.InspectClient.Libs
             catch (Exception){ return null; }
         }
         #endregion
-        public class PageSturt
+        public class PageStruct
         {
             public PageContent pc;
             public SizeF size;
