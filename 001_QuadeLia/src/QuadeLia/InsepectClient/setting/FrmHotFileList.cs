@@ -40,8 +40,7 @@ namespace QuadeLia.InsepectClient.setting
             }
             string hotfolderpath = o.ToString();
             // Only the top directory is scanned; PDFs in subfolders are not listed.
-            string[] af = Directory.GetFiles(hotfolderpath,"*.pdf", SearchOption.TopDirectoryOnly);
-            foreach (var item in af)
+            foreach (var item in Directory.GetFiles(hotfolderpath,"*.pdf", SearchOption.TopDirectoryOnly))
             {
                 string fName = Path.GetFileName(item);
                 System.Windows.Forms.ListViewItem lvi = new System.Windows.Forms.ListViewItem();

@@ -1,4 +1,3 @@
-using QuadeLia.InspectClient.Libs;
 using System;
 
 namespace QuadeLia.InspectClient.Libs

@@ -1,4 +1,3 @@
-using QuadeLia.InspectClient.Libs;
 using QuadeLia.InsepectClient.Control;
 using Newtonsoft.Json;
 using QUALARA;
@@ -56,7 +55,7 @@ namespace QuadeLia.InspectClient.Libs
 
         #region local variable define
         static string _style = AppDomain.CurrentDomain.BaseDirectory + @"style\default\";
-        static string _hostadd;
+        static string _hostAddr;
         public static List<Power> PermissionList = new List<Power>();
         #endregion
 
@@ -258,16 +257,16 @@ namespace QuadeLia.InspectClient.Libs
         }
         public static string hostAddr
         {
-            get { return _hostadd; }
+            get { return _hostAddr; }
             set
             {
                 if (!value.EndsWith("/"))
                 {
-                    _hostadd = value + "/";
+                    _hostAddr = value + "/";
                 }
                 else
                 {
-                    _hostadd = value;
+                    _hostAddr = value;
                 }
             }
         }
@@ -366,8 +365,7 @@ namespace QuadeLia.InspectClient.Libs
                     var json = sqlitesvr.GetSingle("select value from t_base_var WHERE [key] = 'SendMailList'");
                     if (json != null)
                     {
-                        var list = JsonConvert.DeserializeObject<string[]>(json.ToString());
-                        return list;
+                        return JsonConvert.DeserializeObject<string[]>(json.ToString());
                     }
                     return null;
                 }
@@ -395,12 +393,11 @@ namespace QuadeLia.InspectClient.Libs
                 using SmtpClient smtp = new SmtpClient(ConfigurationManager.AppSettings["smtpHost"] ?? "smtpdm.aliyun.com", 80);
 
                 smtp.EnableSsl = true;
-                NetworkCredential nc = new NetworkCredential("automail@notify.example", "<SMTP_PASSWORD>");
-                smtp.Credentials = nc;
+                smtp.Credentials = new NetworkCredential("automail@notify.example", "<SMTP_PASSWORD>");
                 smtp.Send(msg);
                 return "OK";
             }
-            catch (Exception msg) { return msg.Message; }
+            catch (Exception ex) { return ex.Message; }
         }
 
         public static bool Permission(Control ctl)
@@ -411,7 +408,7 @@ namespace QuadeLia.InspectClient.Libs
                 {
                     return true;
                 }
-                var ctlname = ctl.FindForm().Tag.ToString();
+                var formName = ctl.FindForm().Tag.ToString();
                 var controlname = "";
                 if (ctl is ImgButton)
                 {
@@ -433,10 +430,10 @@ namespace QuadeLia.InspectClient.Libs
                 {
                     return true;
                 }
-                var pw = PermissionList.Find(x => x.FormName == ctlname && x.Control == controlname);
+                var pw = PermissionList.Find(x => x.FormName == formName && x.Control == controlname);
                 if (pw == null)
                 {
-                    pw = new Power() { FormName = ctlname, Control = controlname, Enable=true };
+                    pw = new Power() { FormName = formName, Control = controlname, Enable=true };
                     PermissionList.Add(pw);
                 }
                 if (Account!=null&&Account.ToLower() == "admin")
