@@ -263,7 +263,7 @@ public class SqliteSvr : IDisposable
                 cmd.Connection = sqlconn;
                 cmd.CommandTimeout = SQLiteCommandTimeOut;
                 cmd.CommandText = sql;
-                cmd.Transaction = trans == null ? null : trans;
+                cmd.Transaction = trans;
 
                 cmd.ExecuteNonQuery();
             }
@@ -939,9 +939,9 @@ public class SqliteSvr : IDisposable
     /// </summary>
     /// <param name="tableName"></param>
     /// <param name="row"></param>
-    public void InsertWithResult(string tableName, DataRow rows)
+    public void InsertWithResult(string tableName, DataRow row)
     {
-        if (rows == null)
+        if (row == null)
         {
             return;
         }
@@ -963,7 +963,7 @@ public class SqliteSvr : IDisposable
                 conn.Open();
             }
 
-            DataTable dt = rows.Table;
+            DataTable dt = row.Table;
             List<string> columns = new List<string>();
             List<object> values = new List<object>();
 
@@ -982,19 +982,19 @@ public class SqliteSvr : IDisposable
                     // A DateTime column is stored as text in "yyyy-MM-dd HH:mm" form, so seconds
                     // are dropped. An empty value is filled with the current local time, for
                     // example 2000-01-02 03:04.
-                    values.Add(rows[column.ColumnName] == null || rows[column.ColumnName] == DBNull.Value ?
+                    values.Add(row[column.ColumnName] == null || row[column.ColumnName] == DBNull.Value ?
                         DateTime.Now.ToString("yyyy-MM-dd HH:mm") :
-                            DateTime.Parse(rows[column.ColumnName].ToString()).ToString("yyyy-MM-dd HH:mm"));
+                            DateTime.Parse(row[column.ColumnName].ToString()).ToString("yyyy-MM-dd HH:mm"));
                 }
                 else if (column.DataType.IsValueType)
                 {
                     // An empty value-type column is written as 0, so the insert never passes NULL
                     // for numeric or boolean fields.
-                    values.Add(rows[column.ColumnName] == null || rows[column.ColumnName] == DBNull.Value ? 0 : rows[column.ColumnName]);
+                    values.Add(row[column.ColumnName] == null || row[column.ColumnName] == DBNull.Value ? 0 : row[column.ColumnName]);
                 }
                 else
                 {
-                    values.Add(rows[column.ColumnName]);
+                    values.Add(row[column.ColumnName]);
                 }
             }
 
@@ -1020,7 +1020,7 @@ public class SqliteSvr : IDisposable
                 // The batch ends with "select last_insert_rowid()", so ExecuteScalar returns the new
                 // row's rowid. It is written back into the row's "id" column, so the row's table must
                 // have a column named "id".
-                rows["id"] = cmd.ExecuteScalar();
+                row["id"] = cmd.ExecuteScalar();
             }
 
             if (trans == null)
