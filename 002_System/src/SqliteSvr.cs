@@ -164,18 +164,18 @@ namespace System
                         connection = new SQLiteConnection(this.ConnetString);
                         connection.Open();
                     }
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    using (SQLiteCommand cmd = new SQLiteCommand())
                     {
-                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                        sQLiteCommand.Connection = connection;
-                        sQLiteCommand.CommandText = sql;
+                        cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                        cmd.Connection = connection;
+                        cmd.CommandText = sql;
                         if (this.trans != null)
                         {
-                            sQLiteCommand.Transaction = this.trans;
+                            cmd.Transaction = this.trans;
                         }
                         // Outside a transaction the connection opened here closes when the caller
                         // disposes the reader.
-                        result = sQLiteCommand.ExecuteReader(this.trans == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
+                        result = cmd.ExecuteReader(this.trans == null ? CommandBehavior.CloseConnection : CommandBehavior.Default);
                     }
                 }
                 catch
@@ -210,7 +210,7 @@ namespace System
         {
             try
             {
-                SQLiteConnection sQLiteConnection = null;
+                SQLiteConnection conn = null;
                 object executeScalar;
                 try
                 {
@@ -218,23 +218,23 @@ namespace System
                     // uncommitted changes from earlier calls.
                     if (this.trans != null && this.trans.Connection != null)
                     {
-                        sQLiteConnection = this.trans.Connection;
+                        conn = this.trans.Connection;
                     }
                     else
                     {
-                        sQLiteConnection = new SQLiteConnection(this.ConnetString);
-                        sQLiteConnection.Open();
+                        conn = new SQLiteConnection(this.ConnetString);
+                        conn.Open();
                     }
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    using (SQLiteCommand cmd = new SQLiteCommand())
                     {
-                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                        sQLiteCommand.Connection = sQLiteConnection;
-                        sQLiteCommand.CommandText = sql;
+                        cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                        cmd.Connection = conn;
+                        cmd.CommandText = sql;
                         if (this.trans != null)
                         {
-                            sQLiteCommand.Transaction = this.trans;
+                            cmd.Transaction = this.trans;
                         }
-                        executeScalar = sQLiteCommand.ExecuteScalar();
+                        executeScalar = cmd.ExecuteScalar();
                     }
                 }
                 finally
@@ -243,7 +243,7 @@ namespace System
                     // must stay open for later calls.
                     if (this.trans == null)
                     {
-                        sQLiteConnection?.Dispose();
+                        conn?.Dispose();
                     }
                 }
                 return executeScalar;
@@ -270,22 +270,22 @@ namespace System
                 object result;
                 // This uses a private connection and transaction that are committed right away,
                 // independent of any transaction from StartTransaction.
-                using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+                using (SQLiteConnection conn = new SQLiteConnection(this.ConnetString))
                 {
-                    sQLiteConnection.Open();
-                    using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                    conn.Open();
+                    using (SQLiteTransaction transaction = conn.BeginTransaction())
                     {
                         try
                         {
-                            object single = this.GetSingle(sql, sQLiteTransaction);
-                            sQLiteTransaction.Commit();
+                            object single = this.GetSingle(sql, transaction);
+                            transaction.Commit();
                             result = single;
                         }
                         catch
                         {
                             // The rollback runs before the outer catch rewraps the error, so a
                             // failed statement leaves no partial changes.
-                            sQLiteTransaction.Rollback();
+                            transaction.Rollback();
                             throw;
                         }
                     }
@@ -321,13 +321,13 @@ namespace System
                 }
                 else
                 {
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    using (SQLiteCommand cmd = new SQLiteCommand())
                     {
-                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                        sQLiteCommand.Connection = trans.Connection;
-                        sQLiteCommand.Transaction = trans;
-                        sQLiteCommand.CommandText = sql;
-                        executeScalar = sQLiteCommand.ExecuteScalar();
+                        cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                        cmd.Connection = trans.Connection;
+                        cmd.Transaction = trans;
+                        cmd.CommandText = sql;
+                        executeScalar = cmd.ExecuteScalar();
                     }
                 }
                 return executeScalar;
@@ -350,27 +350,27 @@ namespace System
         /// <param name="sql">sql语句</param>
         public void NonQuery(string sql)
         {
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans != null && this.trans.Connection != null)
                 {
-                    sQLiteConnection = this.trans.Connection;
+                    conn = this.trans.Connection;
                 }
                 else
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
-                    sQLiteConnection.Open();
+                    conn = new SQLiteConnection(this.ConnetString);
+                    conn.Open();
                 }
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                using (SQLiteCommand cmd = new SQLiteCommand())
                 {
-                    sQLiteCommand.Connection = sQLiteConnection;
-                    sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                    sQLiteCommand.CommandText = sql;
+                    cmd.Connection = conn;
+                    cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                    cmd.CommandText = sql;
                     // This is the same as assigning this.trans directly; null means no
                     // transaction.
-                    sQLiteCommand.Transaction = ((this.trans != null) ? this.trans : null);
-                    sQLiteCommand.ExecuteNonQuery();
+                    cmd.Transaction = ((this.trans != null) ? this.trans : null);
+                    cmd.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)
@@ -387,7 +387,7 @@ namespace System
                 // released on failure too.
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
             }
         }
@@ -397,20 +397,20 @@ namespace System
         /// <param name="sql">sql语句</param>
         public void NonQueryWithTrans(string sql)
         {
-            using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+            using (SQLiteConnection conn = new SQLiteConnection(this.ConnetString))
             {
-                sQLiteConnection.Open();
+                conn.Open();
                 // The commit and rollback apply only to this private transaction.
-                using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                using (SQLiteTransaction transaction = conn.BeginTransaction())
                 {
                     try
                     {
-                        this.NonQuery(sql, sQLiteTransaction);
-                        sQLiteTransaction.Commit();
+                        this.NonQuery(sql, transaction);
+                        transaction.Commit();
                     }
                     catch (Exception ex)
                     {
-                        sQLiteTransaction.Rollback();
+                        transaction.Rollback();
                         if (SqliteSvr.EnableDebug)
                         {
                             // This rethrows as ApplicationException, unlike the other methods,
@@ -435,13 +435,13 @@ namespace System
                 // and nothing is thrown.
                 if (trans != null && trans.Connection != null && trans.Connection.State == ConnectionState.Open)
                 {
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    using (SQLiteCommand cmd = new SQLiteCommand())
                     {
-                        sQLiteCommand.Connection = trans.Connection;
-                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                        sQLiteCommand.Transaction = trans;
-                        sQLiteCommand.CommandText = sql;
-                        sQLiteCommand.ExecuteNonQuery();
+                        cmd.Connection = trans.Connection;
+                        cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                        cmd.Transaction = trans;
+                        cmd.CommandText = sql;
+                        cmd.ExecuteNonQuery();
                     }
                 }
             }
@@ -462,7 +462,7 @@ namespace System
         /// <returns></returns>
         public Dictionary<string, object> SingleRow(string sql)
         {
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             Dictionary<string, object> result;
             try
             {
@@ -470,33 +470,33 @@ namespace System
                 // StartTransaction, so they normally refer to the same connection.
                 if (this.trans == null || this.trans.Connection == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
-                if (sQLiteConnection.State != ConnectionState.Open)
+                if (conn.State != ConnectionState.Open)
                 {
-                    sQLiteConnection.Open();
+                    conn.Open();
                 }
                 // Keys are compared ignoring case, so row["ID"] and row["id"] read the same
                 // column.
                 Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                using (SQLiteCommand cmd = new SQLiteCommand())
                 {
-                    sQLiteCommand.Connection = sQLiteConnection;
-                    sQLiteCommand.CommandText = sql;
-                    sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    cmd.Connection = conn;
+                    cmd.CommandText = sql;
+                    cmd.CommandTimeout = this.SQLiteCommandTimeOut;
                     if (this.trans != null)
                     {
-                        sQLiteCommand.Transaction = this.trans;
+                        cmd.Transaction = this.trans;
                     }
-                    using (SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader())
+                    using (SQLiteDataReader sdr = cmd.ExecuteReader())
                     {
                         // Returns null, not an empty dictionary, when no row matches. Callers must
                         // check for null.
-                        if (sQLiteDataReader == null || !sQLiteDataReader.HasRows)
+                        if (sdr == null || !sdr.HasRows)
                         {
                             dictionary = null;
 
@@ -504,20 +504,20 @@ namespace System
                         else
                         {
                             // Only the first row is read; any further rows are ignored.
-                            if (!sQLiteDataReader.Read())
+                            if (!sdr.Read())
                             {
                                 dictionary = null;
                             }
                             else
                             {
-                                for (int i = 0; i < sQLiteDataReader.FieldCount; i++)
+                                for (int i = 0; i < sdr.FieldCount; i++)
                                 {
-                                    string name = sQLiteDataReader.GetName(i);
+                                    string name = sdr.GetName(i);
                                     // When names repeat, as in a join that returns two id columns,
                                     // the first column wins and later ones are dropped.
                                     if (!dictionary.ContainsKey(name))
                                     {
-                                        dictionary.Add(name, this.ClearNull(sQLiteDataReader, i));
+                                        dictionary.Add(name, this.ClearNull(sdr, i));
                                     }
                                 }
                             }
@@ -528,16 +528,16 @@ namespace System
                 {
                     // On success the connection is disposed here; the catch handles the failure
                     // path, so this is not done in a finally.
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
                 result = dictionary;
             }
             catch (Exception ex)
             {
-                // If the constructor itself threw, sQLiteConnection is still null here.
+                // If the constructor itself threw, conn is still null here.
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -556,22 +556,22 @@ namespace System
         public Dictionary<string, object> SingleRowWithTrans(string sql)
         {
             Dictionary<string, object> result;
-            using (SQLiteConnection sQLiteConnection = new SQLiteConnection(this.ConnetString))
+            using (SQLiteConnection conn = new SQLiteConnection(this.ConnetString))
             {
-                sQLiteConnection.Open();
-                using (SQLiteTransaction sQLiteTransaction = sQLiteConnection.BeginTransaction())
+                conn.Open();
+                using (SQLiteTransaction transaction = conn.BeginTransaction())
                 {
                     try
                     {
                         // Commit runs even though this only reads, so the private transaction is
                         // closed cleanly before the connection is disposed.
-                        Dictionary<string, object> dictionary = this.SingleRow(sql, sQLiteTransaction);
-                        sQLiteTransaction.Commit();
+                        Dictionary<string, object> dictionary = this.SingleRow(sql, transaction);
+                        transaction.Commit();
                         result = dictionary;
                     }
                     catch (Exception ex)
                     {
-                        sQLiteTransaction.Rollback();
+                        transaction.Rollback();
                         if (SqliteSvr.EnableDebug)
                         {
                             throw new Exception(ex.Message + sql);
@@ -602,15 +602,15 @@ namespace System
                 }
                 else
                 {
-                    using (SQLiteCommand sQLiteCommand = new SQLiteCommand())
+                    using (SQLiteCommand cmd = new SQLiteCommand())
                     {
-                        sQLiteCommand.Connection = trans.Connection;
-                        sQLiteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                        sQLiteCommand.Transaction = trans;
-                        sQLiteCommand.CommandText = sql;
-                        using (SQLiteDataReader sQLiteDataReader = sQLiteCommand.ExecuteReader())
+                        cmd.Connection = trans.Connection;
+                        cmd.CommandTimeout = this.SQLiteCommandTimeOut;
+                        cmd.Transaction = trans;
+                        cmd.CommandText = sql;
+                        using (SQLiteDataReader sdr = cmd.ExecuteReader())
                         {
-                            if (sQLiteDataReader == null || !sQLiteDataReader.HasRows)
+                            if (sdr == null || !sdr.HasRows)
                             {
                                 result = null;
 
@@ -618,18 +618,18 @@ namespace System
                             else
                             {
                                 Dictionary<string, object> dictionary = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                                if (!sQLiteDataReader.Read())
+                                if (!sdr.Read())
                                 {
                                     result = null;
                                 }
                                 else
                                 {
-                                    for (int i = 0; i < sQLiteDataReader.FieldCount; i++)
+                                    for (int i = 0; i < sdr.FieldCount; i++)
                                     {
-                                        string name = sQLiteDataReader.GetName(i);
+                                        string name = sdr.GetName(i);
                                         if (!dictionary.ContainsKey(name))
                                         {
-                                            dictionary.Add(name, this.ClearNull(sQLiteDataReader, i));
+                                            dictionary.Add(name, this.ClearNull(sdr, i));
                                         }
                                     }
                                     result = dictionary;
@@ -806,37 +806,37 @@ namespace System
         /// <returns></returns>
         public DataTable Table(string sql)
         {
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 // Here only trans is tested, not trans.Connection; EndTransaction clears trans.
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
                 DataTable dataTable = new DataTable();
                 // The adapter opens and closes a closed connection by itself during Fill. An
                 // already open transaction connection is left open.
-                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, conn))
                 {
                     if (this.trans != null)
                     {
                         // On a new adapter only SelectCommand is set. The other three checks
                         // normally find null and do nothing.
-                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                        if (da.SelectCommand != null) da.SelectCommand.Transaction = this.trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = this.trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = this.trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = this.trans;
                     }
-                    sQLiteDataAdapter.Fill(dataTable);
+                    da.Fill(dataTable);
                 }
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
                 return dataTable;
             }
@@ -844,7 +844,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -864,35 +864,35 @@ namespace System
         /// <returns></returns>
         public DataTable Table(string sql, int startIndex, int resaultCount, out int totalCount)
         {
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
                 DataTable dataTable = new DataTable();
-                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, conn))
                 {
                     if (this.trans != null)
                     {
-                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                        if (da.SelectCommand != null) da.SelectCommand.Transaction = this.trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = this.trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = this.trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = this.trans;
                     }
                     // Fill skips startIndex rows and then keeps up to resaultCount rows. The out
                     // value is the number of rows added, not the total in the query. For example,
                     // 100 matching rows with (20, 10) gives 10 rows and totalCount = 10.
-                    totalCount = sQLiteDataAdapter.Fill(startIndex, resaultCount, dataTable);
+                    totalCount = da.Fill(startIndex, resaultCount, dataTable);
                 }
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
                 return dataTable;
             }
@@ -900,7 +900,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -944,13 +944,13 @@ namespace System
                 else
                 {
                     DataTable dataTable = new DataTable();
-                    using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, trans.Connection))
+                    using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, trans.Connection))
                     {
-                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = trans;
-                        sQLiteDataAdapter.Fill(dataTable);
+                        if (da.SelectCommand != null) da.SelectCommand.Transaction = trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = trans;
+                        da.Fill(dataTable);
                     }
                     result = dataTable;
                 }
@@ -972,33 +972,33 @@ namespace System
         /// <returns></returns>
         public DataSet DataSet(string sql)
         {
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
                 DataSet dataSet = new DataSet();
-                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, sQLiteConnection))
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, conn))
                 {
                     if (this.trans != null)
                     {
-                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                        if (da.SelectCommand != null) da.SelectCommand.Transaction = this.trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = this.trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = this.trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = this.trans;
                     }
                     // Each result set of a multi-statement query becomes its own table.
-                    sQLiteDataAdapter.Fill(dataSet);
+                    da.Fill(dataSet);
                 }
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
                 return dataSet;
             }
@@ -1006,7 +1006,7 @@ namespace System
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 if (SqliteSvr.EnableDebug)
                 {
@@ -1035,13 +1035,13 @@ namespace System
                 else
                 {
                     DataSet dataSet = new DataSet();
-                    using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter(sql, trans.Connection))
+                    using (SQLiteDataAdapter da = new SQLiteDataAdapter(sql, trans.Connection))
                     {
-                        if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = trans;
-                        sQLiteDataAdapter.Fill(dataSet);
+                        if (da.SelectCommand != null) da.SelectCommand.Transaction = trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = trans;
+                        da.Fill(dataSet);
                     }
                     result = dataSet;
                 }
@@ -1069,55 +1069,55 @@ namespace System
             {
                 return;
             }
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
                 DataTable dataTable = new DataTable();
                 // "limit 0" fetches the schema only, with no rows. The command builder uses that
                 // schema to generate its statements. tableName is concatenated into the SQL as is.
-                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", sQLiteConnection))
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", conn))
                 {
                     // Outside a transaction this assigns null, which is harmless.
-                    if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
+                    if (da.SelectCommand != null) da.SelectCommand.Transaction = this.trans;
                     // AddWithKey loads the primary key. Without it the builder cannot produce
                     // UPDATE and DELETE, and GetUpdateCommand throws for a table that has no key.
-                    sQLiteDataAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
-                    SQLiteCommandBuilder sQLiteCommandBuilder = new SQLiteCommandBuilder(sQLiteDataAdapter);
-                    sQLiteDataAdapter.UpdateCommand = sQLiteCommandBuilder.GetUpdateCommand();
-                    sQLiteDataAdapter.UpdateCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                    sQLiteDataAdapter.DeleteCommand = sQLiteCommandBuilder.GetDeleteCommand();
-                    sQLiteDataAdapter.DeleteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
-                    sQLiteDataAdapter.InsertCommand = sQLiteCommandBuilder.GetInsertCommand();
-                    sQLiteDataAdapter.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    da.MissingSchemaAction = MissingSchemaAction.AddWithKey;
+                    SQLiteCommandBuilder builder = new SQLiteCommandBuilder(da);
+                    da.UpdateCommand = builder.GetUpdateCommand();
+                    da.UpdateCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    da.DeleteCommand = builder.GetDeleteCommand();
+                    da.DeleteCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    da.InsertCommand = builder.GetInsertCommand();
+                    da.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
 
                     if (this.trans != null)
                     {
-                        if (sQLiteDataAdapter.UpdateCommand != null) sQLiteDataAdapter.UpdateCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.DeleteCommand != null) sQLiteDataAdapter.DeleteCommand.Transaction = this.trans;
-                        if (sQLiteDataAdapter.InsertCommand != null) sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                        if (da.UpdateCommand != null) da.UpdateCommand.Transaction = this.trans;
+                        if (da.DeleteCommand != null) da.DeleteCommand.Transaction = this.trans;
+                        if (da.InsertCommand != null) da.InsertCommand.Transaction = this.trans;
                     }
                     // Each row runs INSERT, UPDATE or DELETE according to its RowState; Unchanged
                     // rows are skipped. A concurrency failure throws DBConcurrencyException.
-                    sQLiteDataAdapter.Update(rows);
+                    da.Update(rows);
                 }
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
             }
             catch
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 // The original exception is rethrown unchanged, unlike the query methods, which
                 // rewrap it.
@@ -1136,20 +1136,20 @@ namespace System
             {
                 return;
             }
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
-                if (sQLiteConnection.State != ConnectionState.Open)
+                if (conn.State != ConnectionState.Open)
                 {
-                    sQLiteConnection.Open();
+                    conn.Open();
                 }
 
                 DataTable dt = rows.Table;
@@ -1185,7 +1185,7 @@ namespace System
                 string sql = "INSERT INTO " + tableName + "([" + string.Join("],[", filed) + "]) VALUES(" + string.Join(",", filed.Select((f, i) => "@p" + i)) + ")";
                 // Both statements run on the same connection, so last_insert_rowid() returns the
                 // id of this insert.
-                using (SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", sQLiteConnection))
+                using (SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", conn))
                 {
                     for (int i = 0; i < value.Count; i++)
                     {
@@ -1201,14 +1201,14 @@ namespace System
 
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
             }
             catch
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 throw;
             }
@@ -1228,47 +1228,47 @@ namespace System
             {
                 return result;
             }
-            SQLiteConnection sQLiteConnection = null;
+            SQLiteConnection conn = null;
             try
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection = new SQLiteConnection(this.ConnetString);
+                    conn = new SQLiteConnection(this.ConnetString);
                 }
                 else
                 {
-                    sQLiteConnection = this.sqlconn;
+                    conn = this.sqlconn;
                 }
-                using (SQLiteDataAdapter sQLiteDataAdapter = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", sQLiteConnection))
+                using (SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", conn))
                 {
-                    if (sQLiteDataAdapter.SelectCommand != null) sQLiteDataAdapter.SelectCommand.Transaction = this.trans;
-                    sQLiteDataAdapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
-                    SQLiteCommandBuilder sQLiteCommandBuilder = new SQLiteCommandBuilder(sQLiteDataAdapter);
-                    sQLiteDataAdapter.InsertCommand = sQLiteCommandBuilder.GetInsertCommand();
+                    if (da.SelectCommand != null) da.SelectCommand.Transaction = this.trans;
+                    da.MissingSchemaAction = MissingSchemaAction.AddWithKey;
+                    SQLiteCommandBuilder builder = new SQLiteCommandBuilder(da);
+                    da.InsertCommand = builder.GetInsertCommand();
                     // FirstReturnedRecord copies the first row returned by the changed insert text
                     // back into the DataRow, for example an id selected after the INSERT.
-                    sQLiteDataAdapter.InsertCommand.UpdatedRowSource = UpdateRowSource.FirstReturnedRecord;
-                    sQLiteDataAdapter.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
+                    da.InsertCommand.UpdatedRowSource = UpdateRowSource.FirstReturnedRecord;
+                    da.InsertCommand.CommandTimeout = this.SQLiteCommandTimeOut;
                     // action receives the generated INSERT text and must return SQL that still
                     // uses the builder's parameter names.
-                    sQLiteDataAdapter.InsertCommand.CommandText = action(sQLiteDataAdapter.InsertCommand.CommandText);
-                    if (this.trans != null && sQLiteDataAdapter.InsertCommand != null)
+                    da.InsertCommand.CommandText = action(da.InsertCommand.CommandText);
+                    if (this.trans != null && da.InsertCommand != null)
                     {
-                        sQLiteDataAdapter.InsertCommand.Transaction = this.trans;
+                        da.InsertCommand.Transaction = this.trans;
                     }
                     // The result is the number of rows affected, as the adapter reports it.
-                    result = sQLiteDataAdapter.Update(rows);
+                    result = da.Update(rows);
                 }
                 if (this.trans == null)
                 {
-                    sQLiteConnection.Dispose();
+                    conn.Dispose();
                 }
             }
             catch
             {
                 if (this.trans == null)
                 {
-                    sQLiteConnection?.Dispose();
+                    conn?.Dispose();
                 }
                 throw;
             }
