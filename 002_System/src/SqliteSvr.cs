@@ -277,9 +277,8 @@ namespace System
                     {
                         try
                         {
-                            object single = this.GetSingle(sql, transaction);
+                            result = this.GetSingle(sql, transaction);
                             transaction.Commit();
-                            result = single;
                         }
                         catch
                         {
@@ -367,9 +366,7 @@ namespace System
                     cmd.Connection = conn;
                     cmd.CommandTimeout = this.SQLiteCommandTimeOut;
                     cmd.CommandText = sql;
-                    // This is the same as assigning this.trans directly; null means no
-                    // transaction.
-                    cmd.Transaction = ((this.trans != null) ? this.trans : null);
+                    cmd.Transaction = this.trans;
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -565,9 +562,8 @@ namespace System
                     {
                         // Commit runs even though this only reads, so the private transaction is
                         // closed cleanly before the connection is disposed.
-                        Dictionary<string, object> dictionary = this.SingleRow(sql, transaction);
+                        result = this.SingleRow(sql, transaction);
                         transaction.Commit();
-                        result = dictionary;
                     }
                     catch (Exception ex)
                     {
@@ -723,18 +719,13 @@ namespace System
             {
                 return dictionary;
             }
-            using (List<Dictionary<string, object>>.Enumerator enumerator = multiRow.GetEnumerator())
+            foreach (Dictionary<string, object> current in multiRow)
             {
-                while (enumerator.MoveNext())
+                // Rows missing the key column are skipped. A duplicate key value makes Add
+                // throw ArgumentException.
+                if (current.ContainsKey(primaryKey))
                 {
-                    Dictionary<string, object> current = enumerator.Current;
-                    // Rows missing the key column are skipped. A duplicate key value makes Add
-                    // throw ArgumentException.
-                    if (current.ContainsKey(primaryKey))
-                    {
-                        dictionary.Add(current[primaryKey].ToString(), current);
-                    }
-
+                    dictionary.Add(current[primaryKey].ToString(), current);
                 }
             }
             return dictionary;
@@ -789,7 +780,7 @@ namespace System
             List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
             // Only the first row's Table is checked. A later detached row gives an empty
             // dictionary from RowToDic.
-            if (srcRows == null || srcRows.LongLength == 0L || srcRows[0].Table == null)
+            if (srcRows == null || srcRows.Length == 0 || srcRows[0].Table == null)
             {
                 return list;
             }
@@ -1080,7 +1071,6 @@ namespace System
                 {
                     conn = this.sqlconn;
                 }
-                DataTable dataTable = new DataTable();
                 // "limit 0" fetches the schema only, with no rows. The command builder uses that
                 // schema to generate its statements. tableName is concatenated into the SQL as is.
                 using (SQLiteDataAdapter da = new SQLiteDataAdapter("SELECT * FROM " + tableName + " limit 0", conn))
@@ -1129,10 +1119,10 @@ namespace System
         /// 单行数据插入(返回ID)
         /// </summary>
         /// <param name="tableName">表名</param>
-        /// <param name="rows">数据行</param>
-        public void InsertWithResult(string tableName, DataRow rows)
+        /// <param name="row">数据行</param>
+        public void InsertWithResult(string tableName, DataRow row)
         {
-            if (rows == null)
+            if (row == null)
             {
                 return;
             }
@@ -1152,51 +1142,51 @@ namespace System
                     conn.Open();
                 }
 
-                DataTable dt = rows.Table;
-                List<string> filed = new List<string>();
-                List<object> value = new List<object>();
+                DataTable dt = row.Table;
+                List<string> fields = new List<string>();
+                List<object> values = new List<object>();
                 foreach (DataColumn c in dt.Columns)
                 {
                     // Auto-increment columns are left out so the database assigns them.
                     if (!c.AutoIncrement)
                     {
-                        filed.Add(c.ColumnName);
+                        fields.Add(c.ColumnName);
                         if (c.DataType.FullName == "System.DateTime")
                         {
                             // Dates are stored as "yyyy-MM-dd HH:mm" text, so seconds are dropped.
                             // An empty date becomes the current local time, for example 2024-05-01
                             // 13:07:59 is stored as "2024-05-01 13:07".
-                            value.Add(rows[c.ColumnName] == null || rows[c.ColumnName] == DBNull.Value ? DateTime.Now.ToString("yyyy-MM-dd HH:mm") : DateTime.Parse(rows[c.ColumnName].ToString()).ToString("yyyy-MM-dd HH:mm"));
+                            values.Add(row[c.ColumnName] == null || row[c.ColumnName] == DBNull.Value ? DateTime.Now.ToString("yyyy-MM-dd HH:mm") : DateTime.Parse(row[c.ColumnName].ToString()).ToString("yyyy-MM-dd HH:mm"));
                         }
                         else if (c.DataType.IsValueType)
                         {
                             // A null value-type column is written as 0, so it can never be stored
                             // as NULL.
-                            value.Add(rows[c.ColumnName] == null || rows[c.ColumnName] == DBNull.Value ? 0 : rows[c.ColumnName]);
+                            values.Add(row[c.ColumnName] == null || row[c.ColumnName] == DBNull.Value ? 0 : row[c.ColumnName]);
                         }
                         else
                         {
-                            value.Add(rows[c.ColumnName]);
+                            values.Add(row[c.ColumnName]);
                         }
                     }
                 }
                 // Column names are bracketed but tableName is not. Parameters are numbered @p0..
-                // in the same order as filed and value.
-                string sql = "INSERT INTO " + tableName + "([" + string.Join("],[", filed) + "]) VALUES(" + string.Join(",", filed.Select((f, i) => "@p" + i)) + ")";
+                // in the same order as fields and values.
+                string sql = "INSERT INTO " + tableName + "([" + string.Join("],[", fields) + "]) VALUES(" + string.Join(",", fields.Select((f, i) => "@p" + i)) + ")";
                 // Both statements run on the same connection, so last_insert_rowid() returns the
                 // id of this insert.
                 using (SQLiteCommand command = new SQLiteCommand(sql + ";select last_insert_rowid() as id;", conn))
                 {
-                    for (int i = 0; i < value.Count; i++)
+                    for (int i = 0; i < values.Count; i++)
                     {
                         // Every value is bound as it is, so numbers and booleans keep their type
                         // whatever the culture, and null is stored as NULL.
-                        command.Parameters.AddWithValue("@p" + i, value[i] ?? DBNull.Value);
+                        command.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
                     }
                     command.Transaction = this.trans;
-                    // The table behind rows must have an "id" column, otherwise this throws
+                    // The table behind row must have an "id" column, otherwise this throws
                     // ArgumentException.
-                    rows["id"] = command.ExecuteScalar();
+                    row["id"] = command.ExecuteScalar();
                 }
 
                 if (this.trans == null)
