@@ -1121,7 +1121,6 @@ namespace System
                 {
                     SqlConn = sqlconn;
                 }
-                DataTable dt = new DataTable();
                 // "top 0" fetches only the schema so the command builder can generate commands
                 // without reading any rows; the table name is joined into the SQL as it is given.
                 using (SqlDataAdapter sda = new SqlDataAdapter("SELECT top 0 * FROM " + tableName, SqlConn))
@@ -1261,13 +1260,13 @@ namespace System
         /// 单行新增返回主键
         /// </summary>
         /// <param name="tableName"></param>
-        /// <param name="rows"></param>
+        /// <param name="row"></param>
         /// <returns></returns>
-        public int InsertWithResult(string tableName, DataRow rows)
+        public int InsertWithResult(string tableName, DataRow row)
         {
             // A null row returns 0 without touching the database.
             int PK = 0;
-            if (rows == null)
+            if (row == null)
                 return PK;
 
             SqlConnection SqlConn = null;
@@ -1303,7 +1302,7 @@ namespace System
                     sda.InsertCommand.CommandTimeout = SqlCommandTimeOut;
                     if (trans != null && sda.InsertCommand != null)
                         sda.InsertCommand.Transaction = trans;
-                    sda.Update(new DataRow[] { rows });
+                    sda.Update(new DataRow[] { row });
 
                     // This runs on the same connection and in the same transaction as the insert,
                     // so it reads the identity value produced by that session; Convert.ToInt32
