@@ -161,18 +161,18 @@ WHERE B.name='" + (tagTableName ?? "").Replace("'", "''") + "' AND A.name='" + (
             {
                 runSQL = String.Format(rule["genCode"].ToString(), tagRowId, rule["tagfield"].ToString());
             }
-            var ds = _sqlsvr.SingleRow(runSQL);
-            if (ds == null)
+            var row = _sqlsvr.SingleRow(runSQL);
+            if (row == null)
             {
                 throw new ApplicationException("指定的编码生成规则未查询到目标数据行！");
             }
-            if (ds.Count == 1)//返回预案包含的值
+            if (row.Count == 1)//返回预案包含的值
             {
-                return ds.Values.First();
+                return row.Values.First();
             }
             else//自定义拼接条件的值
             {
-                return GetCustomCode(rule["ruleCode"].ToString(), ds);
+                return GetCustomCode(rule["ruleCode"].ToString(), row);
             }
         }
 

@@ -25,8 +25,7 @@ namespace System
                 // For V = object, default is null; for V = int, a DBNull value yields 0.
                 if (keyvalue == null || keyvalue.GetType() == typeof(DBNull))
                 {
-                    keyvalue = default(V);
-                    return keyvalue;
+                    return default(V);
                 }
                 else 
                 {

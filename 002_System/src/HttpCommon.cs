@@ -127,13 +127,11 @@ namespace System
         {
             try
             {
-                string address = postAddr;
-                var request = (HttpWebRequest)WebRequest.Create(address);
+                var request = (HttpWebRequest)WebRequest.Create(postAddr);
                 request.Method = "POST";
                 request.ContentType = contentType;
 
-                string body = jsonParam;
-                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                byte[] bytes = Encoding.UTF8.GetBytes(jsonParam);
                 request.ContentLength = bytes.Length;
                 // As in the dictionary overload, false also sets a 500 ms timeout.
                 if (!handleException) request.Timeout = 500;
