@@ -248,8 +248,8 @@ namespace QuadeLia.InsepectClient.extr
             if (regions.Length > 0)
             {
                 TextRegion tRegion = regions.OrderBy(x => x.Rectangle.X).First();
-                // rightEdge is the right edge of the left-most region; the first region in the array
-                // starting left of it is returned.
+                // The first region in the array starting left of the left-most region's right edge
+                // is returned.
                 float rightEdge = tRegion.Rectangle.X + tRegion.Rectangle.Width;
                 foreach (TextRegion tr in regions)
                 {
